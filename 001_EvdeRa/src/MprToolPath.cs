@@ -1,0 +1,174 @@
+/*
+ * Loads a tool catalogue from XML whose root is ArrayOfTool, turning each direct Tool child into
+ * an MprTool and handing the whole set to the MprToolCatalog constructor. Parsing only checks that
+ * Number and Radius are present and that numeric texts parse with the invariant culture. The
+ * constructor then requires a positive finite radius and length, trims numbers and rejects
+ * duplicates. TryGet looks tools up through a case-insensitive map keyed by the trimmed number,
+ * while Tools keeps the input order.
+ */
+using System.Globalization;
+using System.Xml;
+using System.Xml.Linq;
+using EvdeRa.Collision;
+
+namespace EvdeRa;
+
+/// <summary>
+/// woodWOP 刀具目录中的刀具几何解释方式。
+/// </summary>
+public enum MprToolGeometryKind
+{
+    /// <summary>
+    /// Picked by ReadTool whenever GeometryType is absent or has any value other than 1.
+    /// </summary>
+    RadiusAtCenterHeight = 0,
+    /// <summary>
+    /// Picked by ReadTool only when GeometryType is exactly 1; the raw number is kept in
+    /// SourceGeometryType either way.
+    /// </summary>
+    RadiusLessHalfLength = 1
+}
+
+/// <summary>从 woodWOP ArrayOfTool 目录共同解析出的现行刀具几何。</summary>
+public sealed record MprTool(
+    string Number,
+    double Radius,
+    double? EffectiveLength,
+    MprToolGeometryKind GeometryKind,
+    string? Comment = null,
+    int? SourceGeometryType = null);
+
+/// <summary>按刀具号索引的 woodWOP Tool；载入时完成有限值和唯一性校验。</summary>
+public sealed class MprToolCatalog
+{
+    /// <summary>
+    /// Keys are trimmed numbers compared ordinally without case, so "T1" and " t1 " find the same
+    /// tool.
+    /// </summary>
+    private readonly IReadOnlyDictionary<string, MprTool> _byNumber;
+
+    public MprToolCatalog(IEnumerable<MprTool> tools)
+    {
+        ArgumentNullException.ThrowIfNull(tools);
+        var list = new List<MprTool>();
+        var map = new Dictionary<string, MprTool>(StringComparer.OrdinalIgnoreCase);
+        foreach (var source in tools)
+        {
+            ArgumentNullException.ThrowIfNull(source);
+            // A null, empty or whitespace-only number throws here, before any trimming.
+            ArgumentException.ThrowIfNullOrWhiteSpace(source.Number);
+            var normalized = source.Number.Trim();
+            if (normalized.Length == 0)
+                throw new ArgumentException("刀具号不能为空。", nameof(tools));
+            // Radius must be greater than zero and not NaN or infinity, so 0, -2 and NaN all
+            // throw.
+            if (!double.IsFinite(source.Radius) || source.Radius <= 0)
+                throw new ArgumentException($"刀具 {normalized} 的半径必须是正有限数值。", nameof(tools));
+            // EffectiveLength may be absent, but when it is present it must meet the same positive
+            // finite rule as Radius.
+            if (source.EffectiveLength is { } length && (!double.IsFinite(length) || length <= 0))
+                throw new ArgumentException($"刀具 {normalized} 的有效刃长必须是正有限数值。", nameof(tools));
+            // The stored record carries the trimmed number, so Tools and TryGet return the same
+            // instances.
+            var tool = source with { Number = normalized };
+            // Duplicates are detected after trimming and ignoring case, so "T1" followed by "t1 "
+            // throws.
+            if (!map.TryAdd(normalized, tool))
+                throw new ArgumentException($"刀具号 {normalized} 重复。", nameof(tools));
+            list.Add(tool);
+        }
+        // Tools keeps input order; the first failing tool aborts construction, so no partial
+        // catalogue is ever built.
+        Tools = list.AsReadOnly();
+        _byNumber = new System.Collections.ObjectModel.ReadOnlyDictionary<string, MprTool>(map);
+    }
+
+    public IReadOnlyList<MprTool> Tools { get; }
+    public bool TryGet(string number, out MprTool tool)
+    {
+        // Null or blank queries return false with a null tool rather than throwing.
+        if (string.IsNullOrWhiteSpace(number))
+        {
+            tool = null!;
+            return false;
+        }
+        // The query is trimmed to match the way the keys were stored.
+        return _byNumber.TryGetValue(number.Trim(), out tool!);
+    }
+
+    public static MprToolCatalog LoadWoodWopXml(string path)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(path);
+        // The using disposes the file once reading ends, because ReadWoodWopXml leaves its stream
+        // open.
+        using var stream = File.OpenRead(path);
+        return ReadWoodWopXml(stream);
+    }
+
+    public static MprToolCatalog ReadWoodWopXml(Stream stream)
+    {
+        ArgumentNullException.ThrowIfNull(stream);
+        // DTDs are refused, external resources cannot be resolved and the document is capped at
+        // four million characters; CloseInput false leaves disposing the stream to the caller.
+        using var reader = XmlReader.Create(stream, new XmlReaderSettings
+        {
+            DtdProcessing = DtdProcessing.Prohibit,
+            XmlResolver = null,
+            MaxCharactersInDocument = 4_000_000,
+            CloseInput = false
+        });
+        var document = XDocument.Load(reader, LoadOptions.None);
+        // Only the local name is compared, so the root may carry any XML namespace.
+        if (document.Root?.Name.LocalName != "ArrayOfTool")
+            throw new InvalidDataException("woodWOP 刀具目录根元素必须是 ArrayOfTool。");
+        // Only direct children whose local name is Tool are read and other elements are skipped;
+        // ToArray makes the first bad Tool throw before any catalogue exists.
+        return new MprToolCatalog(document.Root.Elements()
+            .Where(element => element.Name.LocalName == "Tool")
+            .Select(ReadTool)
+            .ToArray());
+    }
+
+    private static MprTool ReadTool(XElement element)
+    {
+        var number = RequiredValue(element, "Number");
+        var radiusText = RequiredValue(element, "Radius");
+        // Radius is parsed with the invariant culture, so "3.5" works but "3,5" fails; its sign
+        // and finiteness are checked later by the constructor.
+        if (!double.TryParse(radiusText, NumberStyles.Float, CultureInfo.InvariantCulture, out var radius))
+            throw new InvalidDataException($"刀具 {number} 的 Radius '{radiusText}' 不是有效数值。");
+        var comment = Value(element, "Comment");
+        var length = OptionalDouble(element, "EffectiveLength", number);
+        var geometry = OptionalInt(element, "GeometryType", number);
+        var kind = geometry == 1 ? MprToolGeometryKind.RadiusLessHalfLength : MprToolGeometryKind.RadiusAtCenterHeight;
+        // A blank or missing comment is stored as null.
+        return new MprTool(number, radius, length, kind, string.IsNullOrWhiteSpace(comment) ? null : comment, geometry);
+    }
+    private static double? OptionalDouble(XElement e, string name, string number)
+    {
+        var text = Value(e, name);
+        if (string.IsNullOrWhiteSpace(text)) return null;
+        // Text such as "NaN" parses here and is rejected afterwards by the constructor.
+        if (!double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
+            throw new InvalidDataException($"刀具 {number} 的 {name} '{text}' 不是有效数值。");
+        return value;
+    }
+    private static int? OptionalInt(XElement e, string name, string number)
+    {
+        var text = Value(e, name);
+        if (string.IsNullOrWhiteSpace(text)) return null;
+        if (!int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var value))
+            throw new InvalidDataException($"刀具 {number} 的 {name} '{text}' 不是有效整数。");
+        return value;
+    }
+    private static string RequiredValue(XElement e, string name)
+    {
+        var value = Value(e, name);
+        // Value has already trimmed the text, so a missing element and one holding only whitespace
+        // both count as absent.
+        if (string.IsNullOrEmpty(value)) throw new InvalidDataException($"woodWOP Tool 缺少 {name}。");
+        return value;
+    }
+    private static string? Value(XElement e, string name)
+        => e.Elements().FirstOrDefault(child => child.Name.LocalName == name)?.Value.Trim();
+}
