@@ -1,5 +1,3 @@
-using EvdeRa.Topology;
-
 namespace EvdeRa.Collision;
 
 /// <summary>A collision participant plus an optional group index.</summary>

@@ -5,8 +5,8 @@
 namespace EvdeRa.Collision;
 
 public sealed record CollisionContact(
-    CollisionRelation Relation, double? Distance, Point3? FirstPoint, Point3? SecondPoint,
-    Vector3? SeparationDirection, CollisionUnsupportedReason? UnsupportedReason)
+    CollisionRelation Relation, double? Distance, Point3? FirstPoint = null, Point3? SecondPoint = null,
+    Vector3? SeparationDirection = null, CollisionUnsupportedReason? UnsupportedReason = null)
 {
     public static CollisionContact Unsupported(CollisionUnsupportedReason reason) => new(
         CollisionRelation.Unsupported, null, null, null, null, reason);
