@@ -25,6 +25,43 @@ public sealed record MprBoardPocketProgrammingGeometry(
     double? Depth) : MprProgrammingGeometry;
 
 /// <summary>
+/// Records how one board-side feature reached world space: its side, the coordinate systems that
+/// placed it on that side, and the side-to-world transform.
+/// </summary>
+public sealed record MprBoardTransformTrace(
+    MprBoardSide Side,
+    IReadOnlyList<MprTransformTrace> SourceTraces,
+    MprTransform3 SideToWorld);
+
+/// <summary>
+/// Public parameters for board-level sawing; start and end are in world space.
+/// </summary>
+public sealed record MprBoardSawingProgrammingGeometry(
+    Point3? Start,
+    Point3? End,
+    double? GrooveWidth,
+    double? Depth) : MprProgrammingGeometry;
+
+/// <summary>
+/// A side's projected contour with its segments transformed into board world coordinates.
+/// </summary>
+public sealed class MprBoardContourGeometry
+{
+    internal MprBoardContourGeometry(MprContourGeometry source, MprBoardSide side, MprTransform3 sideToWorld)
+    {
+        Source = source;
+        Side = side;
+        SideToWorld = sideToWorld;
+        WorldSegments = MprBoardGeometry.TransformSegments(source.Segments, sideToWorld);
+    }
+
+    public MprContourGeometry Source { get; }
+    public MprBoardSide Side { get; }
+    public MprTransform3 SideToWorld { get; }
+    public IReadOnlyList<MprBoardContourSegment> WorldSegments { get; }
+}
+
+/// <summary>
 /// Contour segment transformed from side coordinates into board coordinates.
 /// </summary>
 public sealed record MprBoardContourSegment(MprContourSegment Source, MprCurve3 Curve);

@@ -45,9 +45,9 @@ public sealed class MprBoardProgram {
     // The default arm means front is null and back is present, because FromDocuments rejects the
     // case where both are null.
     PairStatus = (front, back) switch {
-      ({ }, { }) => MprBoardPairStatus.Paired,
-      ({ }, null) => MprBoardPairStatus.SingleFront,
-      _ => MprBoardPairStatus.SingleBack
+      ({ }, { }) => MprBoardPairStatus.Complete,
+      ({ }, null) => MprBoardPairStatus.FrontOnly,
+      _ => MprBoardPairStatus.BackOnly
     };
     // Id covers only the two source identities, while SnapshotId also covers snapshots and
     // arrangement, so two programs over the same sources share Id but differ in SnapshotId when

@@ -50,8 +50,8 @@ internal static class MprBoundaryGeometry
         // outside and disjoint means all of it does.
         return CollisionDetector.Evaluate(solid, workpiece).Relation switch
         {
-            CollisionRelation.Disjoint => new(MprBoundaryRelation.FullyOutside, through, MprMaterialCoverage.Complete, null),
-            CollisionRelation.Contact or CollisionRelation.Overlap =>
+            CollisionRelation.Separated => new(MprBoundaryRelation.FullyOutside, through, MprMaterialCoverage.Complete, null),
+            CollisionRelation.Touching or CollisionRelation.Overlapping =>
                 new(MprBoundaryRelation.PartiallyOutside, through, MprMaterialCoverage.Complete, null),
             _ => Unknown("MPR_BOUNDARY_RELATION_UNAVAILABLE")
         };

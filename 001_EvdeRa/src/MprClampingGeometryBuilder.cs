@@ -49,19 +49,19 @@ namespace EvdeRa
                 else{var radians=angle%360*PI/180;display=new RoundedRectanglePrism(origin.GetValueOrDefault(),new Vector3(Cos(radians),Sin(radians),0),new Vector3(-Sin(radians),Cos(radians),0),new Vector3(0,0,-1),DisplayLength,DisplayWidth,DisplayHeight,0);}
                 // A vacuum warning does not lower the clamp's state.
                 if(!slot.Vacuum.TryGetValue(out var _))slotIssues.Add(Issue(source,"VACUUM_UNAVAILABLE",$"夹具 {slot.Index} 的真空状态无法求值。",slot.Vacuum));
-                // State is Unavailable without an origin, PartiallyAnalyzable with an origin but
-                // no block, otherwise Analyzable.
-                clamps.Add(new MprClampGeometry(new MprFeatureInstanceId(source.Id,slot.Index-1),slot,origin,display,origin is null?MprProjectionState.Unavailable:display is null?MprProjectionState.PartiallyAnalyzable:MprProjectionState.Analyzable,slotIssues.AsReadOnly()));
+                // State is Unavailable without an origin, Partial with an origin but
+                // no block, otherwise Complete.
+                clamps.Add(new MprClampGeometry(new MprFeatureInstanceId(source.Id,slot.Index-1),slot,origin,display,origin is null?MprProjectionState.Unavailable:display is null?MprProjectionState.Partial:MprProjectionState.Complete,slotIssues.AsReadOnly()));
                 issues.AddRange(slotIssues);
             }
             // For example, with two clamps where one angle fails: issues exist and one clamp is
-            // Analyzable, so the console is PartiallyAnalyzable.
-            return Result(issues.Count==0?MprProjectionState.Analyzable:clamps.Any(item=>item.State==MprProjectionState.Analyzable)?MprProjectionState.PartiallyAnalyzable:MprProjectionState.Unavailable);
+            // Complete, so the console is Partial.
+            return Result(issues.Count==0?MprProjectionState.Complete:clamps.Any(item=>item.State==MprProjectionState.Complete)?MprProjectionState.Partial:MprProjectionState.Unavailable);
         }
         /// <summary>
         /// Prefers the field's selected occurrence source, falling back to the console's own
         /// source.
         /// </summary>
-        private static MprDiagnostic Issue(MprClampingConsole source,string code,string message,MprField? field=null)=>new MprDiagnostic("MPR_CLAMPING_"+code,MprDiagnosticSeverity.Warning,MprDiagnosticStage.Interpretation,message,field?.SelectedOccurrence?.ValueSource??source.Source.Source,source.Source.Id,field?.Definition?.Id);
+        private static MprDiagnostic Issue(MprClampingConsole source,string code,string message,MprField? field=null)=>new MprDiagnostic("MPR_CLAMPING_"+code,MprDiagnosticSeverity.Warning,MprDiagnosticStage.Geometry,message,field?.SelectedOccurrence?.ValueSource??source.Source.Source,source.Source.Id,field?.Definition?.Id);
     }
 }

@@ -39,7 +39,7 @@ public sealed class MprContourGeometry
             ? MprProjectionState.Complete
             : segments.Count > 0
                 ? MprProjectionState.Partial
-                : MprProjectionState.Failed;
+                : MprProjectionState.Unavailable;
     }
 
     /// <summary>The source contour.</summary>

@@ -312,7 +312,7 @@ internal sealed class MprContourGeometryBuilder
         // close.
         var pathState = incompleteRangeMessage is not null
             ? MprContourMillingPathState.Unresolved
-            : IsClosed(path) ? MprContourMillingPathState.Closed : MprContourMillingPathState.Open;
+            : IsClosed(path) ? MprContourMillingPathState.ClosedLoop : MprContourMillingPathState.Range;
         // pathZ is the shared local Z when every segment start and end lies within tolerance of
         // the first start's Z. Otherwise it is null, for example when a relative ZA is applied
         // over a contour whose Z varies.
@@ -753,7 +753,7 @@ internal sealed class MprContourGeometryBuilder
             source.PrimaryCommand,
             localTarget,
             Transform(trace, localTarget),
-            localTarget is null ? MprContourEndpointSource.None : MprContourEndpointSource.Direct,
+            localTarget is null ? MprContourEndpointSource.None : MprContourEndpointSource.Command,
             local,
             Transform(trace, local),
             projected,
@@ -1015,7 +1015,7 @@ internal sealed class MprContourGeometryBuilder
         }
 
         // A left turn gives a counterclockwise arc and a right turn a clockwise one.
-        var direction = cross > 0 ? ArcDirection.Ccw : ArcDirection.Cw;
+        var direction = cross > 0 ? ArcDirection.CounterClockwise : ArcDirection.Clockwise;
         // Only the facing endpoints move: the first line keeps its start and the second keeps its
         // end.
         adjustedPrevious = WithLocalEndpoints(previous, previous.LocalStart, arcStart);
@@ -1152,8 +1152,8 @@ internal sealed class MprContourGeometryBuilder
             ArcDirection = segment.Kind == MprContourSegmentKind.Arc
                 ? segment.ArcDirection switch
                 {
-                    ArcDirection.Ccw => ArcDirection.Cw,
-                    ArcDirection.Cw => ArcDirection.Ccw,
+                    ArcDirection.CounterClockwise => ArcDirection.Clockwise,
+                    ArcDirection.Clockwise => ArcDirection.CounterClockwise,
                     _ => null
                 }
                 : segment.ArcDirection
@@ -1253,7 +1253,7 @@ internal sealed class MprContourGeometryBuilder
                 // start or extending a Cw arc flips the sign. Example: R 10 and amount 5 add 0.5
                 // rad.
                 var angle = amount / segment.Radius.Value *
-                            (segment.ArcDirection == ArcDirection.Ccw ? 1 : -1) *
+                            (segment.ArcDirection == ArcDirection.CounterClockwise ? 1 : -1) *
                             (before ? -1 : 1);
                 var vector = point - center;
                 // The rotation happens in local XY around the center, and the moved endpoint keeps
@@ -1426,8 +1426,8 @@ internal sealed class MprContourGeometryBuilder
         // the direction unknown.
         return Finite(field) switch
         {
-            0 => ArcDirection.Cw,
-            1 => ArcDirection.Ccw,
+            0 => ArcDirection.Clockwise,
+            1 => ArcDirection.CounterClockwise,
             _ => null
         };
     }
@@ -1447,7 +1447,7 @@ internal sealed class MprContourGeometryBuilder
     {
         var angle = NormalizeSignedAngle(Math.Atan2(end.Y - center.Y, end.X - center.X) -
                                          Math.Atan2(start.Y - center.Y, start.X - center.X));
-        return direction == ArcDirection.Ccw ? angle > 0 : angle < 0;
+        return direction == ArcDirection.CounterClockwise ? angle > 0 : angle < 0;
     }
 
     /// <summary>

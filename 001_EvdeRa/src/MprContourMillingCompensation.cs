@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using EvdeRa.Collision.Contracts;
-using EvdeRa.Collision.Tools;
+using EvdeRa.Collision;
 
 namespace EvdeRa;
 

@@ -45,7 +45,7 @@ internal static class MprContourPathCompensator
             return Result(MprContourMillingCompensationState.Unsupported, requestedSide, requestedTool, null, [], unsupportedMotion);
         }
 
-        if (pathState == MprContourMillingPathState.Unavailable)
+        if (pathState == MprContourMillingPathState.Unresolved)
         {
             return Result(MprContourMillingCompensationState.Unavailable, requestedSide, requestedTool, null, [], "编程主路径不完整，不能计算刀心路径。");
         }
@@ -122,7 +122,7 @@ internal static class MprContourPathCompensator
     /// </summary>
     private static string? UnsupportedMotion(MprContourMillingOperation operation, IReadOnlyList<MprContourSegment> path)
     {
-        if (operation.EffectiveMotionMode != MprContourMotionMode.Manual)
+        if (operation.EffectiveMotionMode != MprTrimmingMotionMode.Manual)
         {
             return "TDM 不是已确认的手动策略，无法确定实际遍历方向与刀补侧。";
         }

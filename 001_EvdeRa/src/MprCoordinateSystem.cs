@@ -84,7 +84,7 @@ public sealed class MprCoordinateSystem
     /// subsystem section's id.
     /// </summary>
     private MprDiagnostic Diagnostic(string code, string message)
-        => new(code, MprDiagnosticSeverity.Error, MprDiagnosticStage.SemanticMapping,
+        => new(code, MprDiagnosticSeverity.Error, MprDiagnosticStage.Semantic,
             message, sectionId: Source.Id);
 }
 

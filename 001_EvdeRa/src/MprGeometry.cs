@@ -70,7 +70,7 @@ public static class MprGeometry
         // carries the same single blocker diagnostic.
         if (blocker is not null)
         {
-            // Inactive operations are marked NotRequested rather than Blocked, so callers can
+            // Inactive operations are marked Inactive rather than Unavailable, so callers can
             // still tell operations that were switched off from those stopped by the blocker.
             return new MprGeometryDocument(
                 document,
@@ -81,8 +81,8 @@ public static class MprGeometry
                 document.Operations.Select(operation => new MprOperationProjection(
                     operation,
                     operation.Activation == MprActivationState.Inactive
-                        ? MprProjectionState.NotRequested
-                        : MprProjectionState.Blocked,
+                        ? MprProjectionState.Inactive
+                        : MprProjectionState.Unavailable,
                     [],
                     Array.AsReadOnly(new[] { blocker }))).ToArray(),
                 snapshotId,
@@ -168,7 +168,7 @@ public static class MprGeometry
             {
                 // Each case appends zero or more features to the operation's own list. The angled
                 // sawing, angled pocket and default cases only record a diagnostic, which leaves
-                // the operation Blocked.
+                // the operation Unavailable.
                 switch (operation)
                 {
                     case MprVerticalDrillingOperation vertical:
@@ -226,11 +226,11 @@ public static class MprGeometry
                     "几何运算不能产生有限有效的结果，未返回该加工的部分实例。"));
             }
             }
-            // Inactive operations become NotRequested. An active operation becomes Complete only
+            // Inactive operations become Inactive. An active operation becomes Complete only
             // when every reserved instance was produced, it is not contour milling, and no feature
             // is partial; otherwise it becomes Partial. For example, three through holes with one
             // missing its exit give 2 of 3 features, so the state is Partial. With no features,
-            // the state is Blocked unless the series was empty and nothing was reported: AN=0 with
+            // the state is Unavailable unless the series was empty and nothing was reported: AN=0 with
             // valid coordinates gives 0 == 0, so the state is Complete.
             var state = operation.Activation != MprActivationState.Inactive &&
                 (added.Count > 0 || (instanceCount == 0 && diagnostics.Count == diagnosticStart))
@@ -240,8 +240,8 @@ public static class MprGeometry
                         ? MprProjectionState.Complete
                         : MprProjectionState.Partial)
                     : (operation.Activation == MprActivationState.Inactive
-                        ? MprProjectionState.NotRequested
-                        : MprProjectionState.Blocked);
+                        ? MprProjectionState.Inactive
+                        : MprProjectionState.Unavailable);
             // The feature ids and the diagnostic slice are copied into read-only arrays, so later
             // additions to the shared lists do not change this projection.
             projections.Add(new MprOperationProjection(
@@ -857,7 +857,7 @@ public static class MprGeometry
     static bool CanProject(MprOperation operation, List<MprDiagnostic> diagnostics)
     {
         // Only Active passes. Inactive returns false silently, because the state logic already
-        // reports it as NotRequested.
+        // reports it as Inactive.
         if (operation.Activation == MprActivationState.Active) return true;
         if (operation.Activation != MprActivationState.Inactive)
         {
@@ -1200,8 +1200,8 @@ public static class MprGeometry
 
     static bool ResolveAngledDirection(MprAngledDrillingOperation operation, List<MprDiagnostic> diagnostics, out Vector3 direction)
     {
-        // A source-bound tool axis always points along local -Z.
-        if (operation.ToolAxisMode == MprAngledDrillingToolAxisMode.SourceBound)
+        // A tool axis perpendicular to the active plane always points along local -Z.
+        if (operation.ToolAxisMode == MprAngledDrillingToolAxisMode.PerpendicularToActivePlane)
         {
             direction = new Vector3(0, 0, -1);
             return true;
@@ -1232,9 +1232,9 @@ public static class MprGeometry
         // A single hole or an empty series needs no step, so the step stays zero.
         if (series.Count <= 1) return true;
         var interval = series.Spacing;
-        if (operation.ToolAxisMode == MprAngledDrillingToolAxisMode.SourceBound)
+        if (operation.ToolAxisMode == MprAngledDrillingToolAxisMode.PerpendicularToActivePlane)
         {
-            // Source-bound series step along local +Y.
+            // Perpendicular-axis series step along local +Y.
             step = new Vector3(0, interval, 0);
             return true;
         }

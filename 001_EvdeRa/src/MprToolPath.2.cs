@@ -113,7 +113,7 @@ public sealed class MprToolPath
                 return new MprToolPathSegment(segment.Curve, l,
                     direction == 0 ? null : l * (direction * Handedness(frame)));
             }),
-            toolCenter.Count > 0 ? MprToolPositionBasis.CompensatedTool : MprToolPositionBasis.ProgramPath,
+            toolCenter.Count > 0 ? MprToolPositionBasis.ToolCenterPath : MprToolPositionBasis.ProgramPath,
             unavailableReason);
     }
 

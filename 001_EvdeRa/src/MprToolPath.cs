@@ -16,7 +16,7 @@ namespace EvdeRa;
 /// <summary>
 /// woodWOP 刀具目录中的刀具几何解释方式。
 /// </summary>
-public enum MprToolGeometryKind
+public enum MprToolGeometryInterpretation
 {
     /// <summary>
     /// Picked by ReadTool whenever GeometryType is absent or has any value other than 1.
@@ -34,9 +34,13 @@ public sealed record MprTool(
     string Number,
     double Radius,
     double? EffectiveLength,
-    MprToolGeometryKind GeometryKind,
+    MprToolGeometryInterpretation GeometryInterpretation,
     string? Comment = null,
-    int? SourceGeometryType = null);
+    int? SourceGeometryType = null)
+{
+    /// <summary>Both catalog interpretations describe a cylindrical cutter of one radius.</summary>
+    public MprToolGeometryKind GeometryKind => MprToolGeometryKind.Cylindrical;
+}
 
 /// <summary>按刀具号索引的 woodWOP Tool；载入时完成有限值和唯一性校验。</summary>
 public sealed class MprToolCatalog
@@ -140,7 +144,7 @@ public sealed class MprToolCatalog
         var comment = Value(element, "Comment");
         var length = OptionalDouble(element, "EffectiveLength", number);
         var geometry = OptionalInt(element, "GeometryType", number);
-        var kind = geometry == 1 ? MprToolGeometryKind.RadiusLessHalfLength : MprToolGeometryKind.RadiusAtCenterHeight;
+        var kind = geometry == 1 ? MprToolGeometryInterpretation.RadiusLessHalfLength : MprToolGeometryInterpretation.RadiusAtCenterHeight;
         // A blank or missing comment is stored as null.
         return new MprTool(number, radius, length, kind, string.IsNullOrWhiteSpace(comment) ? null : comment, geometry);
     }

@@ -211,7 +211,7 @@ internal static class MprValueParsers
             _ => "MPR_EXPRESSION_INVALID"
         };
         var severity = evaluation.Error == MprExpressionError.RuntimeContextRequired
-            ? MprDiagnosticSeverity.Information
+            ? MprDiagnosticSeverity.Info
             : MprDiagnosticSeverity.Warning;
         var diagnostic = Diagnostic(context, code, severity, evaluation.ErrorMessage ?? "表达式无法求值。");
         return new(state, false, default, evaluation.Expression, [diagnostic]);
@@ -273,7 +273,7 @@ internal static class MprValueParsers
             _ => "MPR_EXPRESSION_INVALID"
         };
         var severity = evaluation.Error == MprExpressionError.RuntimeContextRequired
-            ? MprDiagnosticSeverity.Information : MprDiagnosticSeverity.Warning;
+            ? MprDiagnosticSeverity.Info : MprDiagnosticSeverity.Warning;
         return new(state, false, 0, evaluation.Expression,
             [Diagnostic(definition, sectionId, entry, code, severity, evaluation.ErrorMessage ?? "表达式无法求值。")]);
     }
@@ -284,12 +284,12 @@ internal static class MprValueParsers
     /// </summary>
     private static MprDiagnostic Diagnostic<T>(MprFieldParseContext<T> context, string code,
         MprDiagnosticSeverity severity, string message) => new MprDiagnostic(code, severity,
-            MprDiagnosticStage.Field, $"{context.Definition.DisplayName}：{message}", context.Entry.ValueSource,
+            MprDiagnosticStage.Binding, $"{context.Definition.DisplayName}：{message}", context.Entry.ValueSource,
             context.SectionId, context.Definition.Id, null, context.Entry.OccurrenceIndex);
 
     private static MprDiagnostic Diagnostic(MprFieldDefinition definition, MprSectionId sectionId,
         MprValueEntry entry, string code, MprDiagnosticSeverity severity, string message) =>
-        new MprDiagnostic(code, severity, MprDiagnosticStage.Field, $"{definition.DisplayName}：{message}",
+        new MprDiagnostic(code, severity, MprDiagnosticStage.Binding, $"{definition.DisplayName}：{message}",
             entry.ValueSource, sectionId, definition.Id, null, entry.OccurrenceIndex);
 
     /// <summary>

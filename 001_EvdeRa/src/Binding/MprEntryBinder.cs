@@ -36,7 +36,7 @@ internal static class MprDynamicValueBinder
         {
             MprExpressionError.RuntimeContextRequired => MprFieldState.ContextRequired,
             MprExpressionError.MissingVariable or MprExpressionError.UnsupportedFunction => MprFieldState.Unresolved,
-            _ => MprFieldState.InvalidExpression
+            _ => MprFieldState.Invalid
         };
         // With prefix P, a missing variable gives P_REFERENCE_MISSING and state Unresolved.
         // Needing runtime context uses a fixed code regardless of the prefix and is the only case
@@ -197,7 +197,7 @@ internal static class MprEntryBinder
         entry.OccurrenceIndex,
         entry.RawValueText,
         entry.ValueText,
-        entry.IsMultiline ? MprValueTextStyle.MultilineQuoted : entry.QuoteStyle == MprQuoteStyle.Quoted ? MprValueTextStyle.Quoted : MprValueTextStyle.Plain,
+        entry.IsMultiline ? MprValueTextStyle.MultilineQuoted : entry.QuoteStyle == MprQuoteStyle.Quoted ? MprValueTextStyle.Quoted : MprValueTextStyle.Unquoted,
         entry.FullSpan,
         entry.RawValueSpan,
         entry.ValueSpan);
