@@ -37,7 +37,7 @@ public sealed class MprContourMillingFeature : MprFeatureInstance
         bool buildMaterial,
         string? pathUnavailableReason,
         string? unsupportedMotion)
-        : base(operation, firstSequence: 0, lastSequence: 1)
+        : base(operation, instanceIndex: 0, instanceCount: 1)
     {
         _operation = operation;
         StartReference = startReference;
@@ -312,7 +312,6 @@ public sealed class MprContourMillingFeature : MprFeatureInstance
             MprMaterialVolumeState.Verified,
             MprMaterialCoverage.MainPathOnly,
             components.ToArray(),
-            primitiveCount: null,
             reason: null);
     }
 }

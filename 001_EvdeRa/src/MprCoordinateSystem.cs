@@ -85,7 +85,7 @@ public sealed class MprCoordinateSystem
     /// </summary>
     private MprDiagnostic Diagnostic(string code, string message)
         => new(code, MprDiagnosticSeverity.Error, MprDiagnosticStage.Semantic,
-            message, sectionId: Source.Id);
+            message, SectionId: Source.Id);
 }
 
 internal static class MprCoordinateSemanticMapper

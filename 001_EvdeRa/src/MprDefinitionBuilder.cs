@@ -47,7 +47,7 @@ internal sealed class MprDefinitionBuilder
     }
 
     /// <summary>Preserved 字段与旧回灌均调用；观察结果只补 Definition，不覆盖静态声明或来源。</summary>
-    public void AddObservedFields(IEnumerable<string> keys)
+    public void AddObservedFields(params IEnumerable<string> keys)
     {
         string[] observed = keys.ToArray();
         // 第一个观察到的工具名是 canonical key，其余工具名变体只作 alias。

@@ -35,6 +35,10 @@ internal static class MprDefinitionFactory
             MprValueFormatters.String);
     }
 
+    /// <summary>A length in millimetres, the unit that the callers which give none mean.</summary>
+    public static MprFieldDefinition<double> Number(MprSectionDefinitionId owner, string key, string displayName)
+        => Number(owner, key, displayName, MprUnit.Millimeter);
+
     /// <summary>
     /// Unlike String, the display name and unit are required here, and the category defaults to
     /// Normal.

@@ -59,10 +59,10 @@ public sealed class MprDocument
         // interpreted.
         var mapped = Operations.Select(operation => operation.Source.Id).ToHashSet();
         // A macro is listed as uninterpreted when no operation came from it and its standard Id is
-        // neither StockDimensions nor DocumentOrigin. A macro without a Definition yields a null
+        // neither Workpiece (the stock dimensions) nor DocumentOrigin. A macro without a Definition yields a null
         // StandardId, which passes both "is not" tests, so it is listed unless it was mapped.
         UninterpretedMacros = MprSnapshotList.ToSnapshotList(
-            Macros.Where(macro => macro.Definition?.StandardId is not MprStandardMacroId.StockDimensions
+            Macros.Where(macro => macro.Definition?.StandardId is not MprStandardMacroId.Workpiece
                 and not MprStandardMacroId.DocumentOrigin && !mapped.Contains(macro.Id)));
         // Order is the pipeline diagnostics first, then each coordinate system's diagnostics in
         // list order, then one warning per uninterpreted macro, tied to that macro's source and
@@ -71,7 +71,7 @@ public sealed class MprDocument
             .Concat(CoordinateSystems.SelectMany(coordinate => coordinate.Diagnostics))
             .Concat(UninterpretedMacros.Select(macro => new MprDiagnostic("MPR_MACRO_SEMANTICS_UNSUPPORTED",
                 MprDiagnosticSeverity.Warning, MprDiagnosticStage.Semantic,
-                $"宏 <{macro.Code}> 仅保留字段，尚未解释加工语义。", macro.Source, sectionId: macro.Id))));
+                $"宏 <{macro.Code}> 仅保留字段，尚未解释加工语义。", macro.Source, SectionId: macro.Id))));
         // Collects names from every section field, from every value of every header section, and
         // from every variable, then removes duplicates and sorts ordinally. For example, "b", "A"
         // and "A" become ["A", "b"], and "a" and "A" remain two separate entries.

@@ -74,7 +74,7 @@ public enum MprStandardMacroId
     SawingWithAAngle, SandingVertical, BlowOff, NotchCorner, TrimmingVerticalTraced, Measure, ClampingLongitudinalConsole, DrillingFromBelow, MeasureWorkpiecePosition, TrimmingHorizontal,
     RabbetPressureZone, ApplyTMoldEdge, Component, TrimmingWithAAngle, PocketTrimmingWithAAngle, TransportWorkpiece, TrimmingVerticalWithCAxis, PocketTrimmingFromBelow, GraphicalComment, NcSubProgramWithTool,
     ProjectContour, CfFlushTrimming, CfRouting, CfGluingEdges, CfPressureZone, CfSnipping, CfSanding, CfContour, RoundOffCorner, ChangeTechnologyParameter,
-    PocketTrimmingFreeform, ReduceOffcuts, TransportWorkpiecePortal, GluingEasyEdge, CopyMilling, DowelingHorizontal, SawingContour, GroovingContour, GluingPowerEdge
+    PocketTrimmingFreeform, ReduceOffcuts, TransportWorkpiecePortal, GluingEasyEdge, CopyMilling, DowelingHorizontal, SawingContour, GroovingContour, GluingPowerEdge, DocumentOrigin
 }
 public enum MprToolGeometryKind { Unknown, Cylindrical }
 public enum MprToolMotionKind { Cutting, Link }

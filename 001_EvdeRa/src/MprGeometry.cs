@@ -805,7 +805,7 @@ public static class MprGeometry
         {
             // With a tool, its radius must fit within half the short side, and a positive RD must
             // be at least the tool radius. Example: RD 5 with a tool radius of 8 is rejected.
-            if (tool.Radius > half || radius is > 0 and < tool.Radius)
+            if (tool.Radius > half || (radius > 0 && radius < tool.Radius))
             {
                 diagnostics.Add(FieldDiagnostic(
                     operation, operation.Tool, "MPR_GEOMETRY_POCKET_TOOL_TOO_LARGE",

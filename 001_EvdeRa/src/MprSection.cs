@@ -150,10 +150,10 @@ public abstract partial class MprSection
             // fields in that order; only fields reported as not present are appended.
             for (var index = 0; index < _definedSlots.Length; index++)
             {
-                var field = GetOrCreateDefinedField(index);
-                if (!field.IsPresent)
+                var definedField = GetOrCreateDefinedField(index);
+                if (!definedField.IsPresent)
                 {
-                    merged[count++] = field;
+                    merged[count++] = definedField;
                 }
             }
             var snapshot = MprSnapshotList.FromOwnedArray(merged);
@@ -219,8 +219,14 @@ public abstract partial class MprSection
         // missing-field value for this section's id.
         return FindDefinedField(definition.Id) is { } field
             ? (MprField<T>)field
-            : definition.CreateMissing(Id);
+            : (MprField<T>)definition.CreateMissing(Id);
     }
+    /// <summary>
+    /// The field last written to the slot, or the definition's missing field for a slot the file
+    /// never wrote.
+    /// </summary>
+    private MprField GetOrCreateDefinedField(int slot)
+        => _definedSlots[slot] ?? Definition!.Fields[slot].CreateMissing(Id);
 }
 
 /// <summary>

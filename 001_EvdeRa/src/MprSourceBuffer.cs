@@ -113,6 +113,65 @@ internal sealed partial class MprSourceBuffer
             ExceptionDispatchInfo.Throw(failure);
     }
 
+    /// <summary>
+    /// Checks one cut of the forward walk: it may not lie before the previous cut, and the bytes
+    /// from the previous cut to this one must decode whole in their ranges, so the cut does not
+    /// split a character. fallbackOffset is the index of the range that holds the previous cut; it
+    /// only moves forward. Range ends are character boundaries, as MprSourceReader checked them.
+    /// </summary>
+    private static void ValidateCut(ReadOnlySpan<byte> bytes, ReadOnlySpan<MprEncodedRange> context,
+        int offset, ref int fallbackOffset, ref int previousEnd)
+    {
+        if (offset < previousEnd)
+            throw new ArgumentOutOfRangeException("span");
+        for (var start = previousEnd; start < offset; fallbackOffset++)
+        {
+            while (fallbackOffset < context.Length && context[fallbackOffset].End <= start) fallbackOffset++;
+            if (fallbackOffset == context.Length)
+                break;
+            var end = Math.Min(offset, context[fallbackOffset].End);
+            MprSourceReader.StrictEncoding(context[fallbackOffset].Encoding.CodePage).GetCharCount(bytes[start..end]);
+            start = end;
+            if (end == offset)
+                break;
+        }
+        previousEnd = offset;
+    }
+
+    /// <summary>
+    /// The byte-range patches as output pieces in byte order: the kept source bytes between them,
+    /// cut at every range end so each piece has one encoding, and each patch's text in the
+    /// encoding at its start, as MprPieceTree gives new text.
+    /// </summary>
+    private static List<OutputPiece> MergeBaseline(MprSourceText source,
+        (MprSourceSpan Span, string Text)[] ordered, CancellationToken token)
+    {
+        var pieces = new List<OutputPiece>(ordered.Length * 2 + 1);
+        var cursor = source.PreambleLength;
+        foreach (var edit in ordered)
+        {
+            token.ThrowIfCancellationRequested();
+            AddKept(source, pieces, cursor, edit.Span.ByteOffset);
+            if (edit.Text.Length > 0)
+                pieces.Add(new OutputPiece(source.EncodingAtOffset(edit.Span.ByteOffset), 0, edit.Text.Length, edit.Text));
+            cursor = edit.Span.EndByteOffset;
+        }
+        AddKept(source, pieces, cursor, source.ByteLength);
+        return pieces;
+
+        static void AddKept(MprSourceText source, List<OutputPiece> pieces, int start, int end)
+        {
+            foreach (var range in source.DecodingRanges)
+            {
+                var from = Math.Max(start, range.ByteOffset);
+                var to = Math.Min(end, range.End);
+                if (from < to) pieces.Add(new OutputPiece(range.Encoding, from, to - from));
+            }
+            if (source.DecodingRanges.IsEmpty && start < end)
+                pieces.Add(new OutputPiece(source.PrimaryEncoding, start, end - start));
+        }
+    }
+
     private static MprSourceText BuildStateless(MprSourceText source, IEnumerable<OutputPiece> pieces, CancellationToken token)
     {
         // The primary code page seeds the run tracker and becomes the fallback code page of the
@@ -175,10 +234,10 @@ internal sealed partial class MprSourceBuffer
         token.ThrowIfCancellationRequested();
         var bytes = output.ToArray();
         // The hash covers the whole output, preamble included, and is passed both inside the
-        // decoding record and to Restore, here with detectRandomAccess false.
+        // decoding record and to Restore, here with verifyRoundtrip false.
         string hash = Convert.ToHexString(SHA256.HashData(bytes));
         var decoding = new MprSourceDecoding(hash, fallbackCodePage, source.HasBom, runs, source.EncodingInferred);
-        var edited = MprSourceReader.Restore(source.ActualPath, source.SourceIdentity, bytes, decoding, hash, detectRandomAccess: false, token);
+        var edited = MprSourceReader.Restore(source.ActualPath, source.SourceIdentity, bytes, decoding, hash, verifyRoundtrip: false, token);
         token.ThrowIfCancellationRequested();
         return edited;
     }
@@ -456,7 +515,7 @@ internal sealed partial class MprSourceBuffer
             // A DecoderFallbackException from decoding the joined bytes becomes
             // InvalidDataException only when hasBoundary is set; otherwise it escapes as is.
             edited = MprSourceReader.Restore(_source.ActualPath, _source.SourceIdentity, bytes,
-                decoding, hash, detectRandomAccess: true, token);
+                decoding, hash, verifyRoundtrip: true, token);
         }
         catch (DecoderFallbackException exception) when (hasBoundary)
         {

@@ -66,7 +66,7 @@ public sealed class MprSourceText
         EncodingNames = ranges.Length switch
         {
             0 => Array.Empty<string>(),
-            1 => MprSnapshotList.ToSnapshotList(ranges[0].Encoding.WebName),
+            1 => MprSnapshotList.ToSnapshotList(new[] { ranges[0].Encoding.WebName }),
             _ => MprSnapshotList.ToSnapshotList(ranges.Select(range => range.Encoding.WebName).Distinct(StringComparer.OrdinalIgnoreCase)),
         };
         DominantLineEnding = GetDominantLineEnding(_lines);

@@ -78,7 +78,7 @@ public sealed class MprToolPath
     /// </summary>
     internal static MprToolPath ForDrilling(MprDrillingPath axis) => new(
         new[] { new MprToolPathSegment(new MprCurve3(MprContourSegmentKind.Line,
-                    axis.Entry, axis.End),
+                    axis.Entry, axis.End, null, null, null, null, null),
             axis.Direction * -1.0, null) },
         MprToolPositionBasis.DrillingAxis);
 
