@@ -13,7 +13,7 @@ public enum MprAngledDrillingToolAxisMode { PerpendicularToActivePlane, FreeOrie
 public enum MprBoardArrangement { Unspecified, LeftRight }
 public enum MprBoardPairStatus { Complete, FrontOnly, BackOnly }
 public enum MprBoardSide { Front, Back }
-public enum MprBoundaryRelation { Unavailable, Inside, FullyOutside, PartiallyOutside }
+public enum MprBoundaryRelation { Unavailable, Inside, FullyOutside, PartiallyOutside, OutsideBoard, NotRequired }
 public enum MprContourCommand { Unknown, StartPoint, Line, Arc, CornerRounding, CorrectedCornerRounding, Chamfer, SplitLine, SplitArc }
 /// <summary>
 /// Flags with power-of-two values so sources combine; for example, Command | Projected equals 3,
@@ -38,7 +38,7 @@ public enum MprDrillingPathLengthSource { FileTi, ThroughWorkpiece }
 /// Expression failure kinds, with None (0) as the default for success.
 /// </summary>
 internal enum MprExpressionError { None, Syntax, MissingVariable, RuntimeContextRequired, UnsupportedFunction, InvalidArgument, DivisionByZero }
-public enum MprFieldCategory { Normal, Condition, Metadata, Tool, Direction, ProcessParameter, SourceOnly }
+public enum MprFieldCategory { Normal, Condition, Metadata, Tool, Direction, ProcessParameter, SourceOnly, DifferInline, BoolText }
 /// <summary>
 /// Contravariant in T, so a formatter for a base type can be used where one for a derived type is
 /// expected.
@@ -52,12 +52,12 @@ internal delegate MprParsedFieldValue<T> MprFieldParser<T>(MprFieldParseContext<
 /// <summary>
 /// Missing is 0, so an unset field state reads as Missing.
 /// </summary>
-public enum MprFieldState { Missing, Literal, ResolvedExpression, Standard, ContextRequired, Unresolved, Invalid }
+public enum MprFieldState { Missing, Literal, ResolvedExpression, Standard, ContextRequired, Unresolved, Invalid, MissingOptional, Ignored }
 public enum MprHorizontalDrillingDirection { Unknown, XPositive, XNegative, YPositive, YNegative, FreeAngle }
 public enum MprMaterialCoverage { Unavailable, Complete, MainPathOnly }
 public enum MprMaterialVolumeState { Verified, Approximate, Unavailable }
 public enum MprPocketStartZSource { ExplicitZa, WorkpieceTopDefault }
-public enum MprProjectionState { Inactive, Complete, Partial, Unavailable }
+public enum MprProjectionState { Inactive, Complete, Partial, Unavailable, NotGeometric }
 /// <summary>
 /// Because ExtensionMacro comes after Macro, the numbers differ from MprSyntaxSectionKind from
 /// Contour onward (6 here, 5 there). The two enums line up by name, not by a numeric cast.

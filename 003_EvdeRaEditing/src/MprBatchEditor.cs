@@ -56,8 +56,8 @@ public static class MprBatchEditor
                 {
                     var prepared = session.PrepareOutput(token);
                     // A dry run that cannot be written counts as Failed even when it has changes;
-                    // otherwise it is Ready if it has changes and Unchanged if not.
-                    item = item with { State = !prepared.CanWrite ? MprBatchEditState.Failed : prepared.HasChanges ? MprBatchEditState.Ready : MprBatchEditState.Unchanged, Output = prepared.Source?.ContentFingerprint, Diagnostics = prepared.Diagnostics };
+                    // otherwise it is Prepared if it has changes and Unchanged if not.
+                    item = item with { State = !prepared.CanWrite ? MprBatchEditState.Failed : prepared.HasChanges ? MprBatchEditState.Prepared : MprBatchEditState.Unchanged, Output = prepared.Source?.ContentFingerprint, Diagnostics = prepared.Diagnostics };
                 }
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested)

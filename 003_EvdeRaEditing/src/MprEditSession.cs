@@ -524,7 +524,7 @@ public sealed class MprEditSession
         if (!valid) throw new InvalidOperationException(message);
     }
     /// <summary>
-    /// Errors built here are tagged with the Apply stage.
+    /// Errors built here are tagged with the Editing stage.
     /// </summary>
-    internal static MprDiagnostic Error(string code, string message) => new(code, MprDiagnosticSeverity.Error, MprDiagnosticStage.Apply, message);
+    internal static MprDiagnostic Error(string code, string message) => new(code, MprDiagnosticSeverity.Error, MprDiagnosticStage.Editing, message);
 }

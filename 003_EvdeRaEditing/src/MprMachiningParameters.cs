@@ -78,7 +78,7 @@ public static class MprMachiningParameters
             if (pointMode && definition.Parameter == MprMachiningParameter.Y) return angled.CenterY.Text;
         }
         if (definition.Parameter == MprMachiningParameter.ToolAxis)
-            return ((MprAngledDrillingOperation)operation).ToolAxisMode == MprAngledDrillingToolAxisMode.Perpendicular ? "perpendicular" : "free";
+            return ((MprAngledDrillingOperation)operation).ToolAxisMode == MprAngledDrillingToolAxisMode.PerpendicularToActivePlane ? "perpendicular" : "free";
         if (definition.Parameter == MprMachiningParameter.PocketDiameter)
             return IsCircular((MprPocketOperation)operation) ? "2*(" + ((MprPocketOperation)operation).CornerRadius.Text + ")" : null;
         var field = Field(operation, definition.Key);

@@ -342,13 +342,13 @@ public sealed class MprMachiningSession
         // 可执行加工必须能投影成逻辑对象；禁用的铣削没有几何对象，但仍需要验证已确定的源字段。
         if (projection is not null) issues.AddRange(projection.Diagnostics);
         // 禁用的单孔仍可能绕过投影器中更早的 TI 语义诊断，因此此处也必须发布。
-        if (target.Activation != MprActivationState.Enabled)
+        if (target.Activation != MprActivationState.Active)
         {
             // For an operation that is not enabled, a missing or uncertain projection, or an
             // incomplete drilling projection, leaves its geometry unchecked, so that becomes an
             // error.
-            if (projection is null || projection.State == MprProjectionState.Uncertain ||
-                (target is MprDrillingOperation && projection.State == MprProjectionState.Incomplete))
+            if (projection is null || projection.State == MprProjectionState.Unavailable ||
+                (target is MprDrillingOperation && projection.State == MprProjectionState.Partial))
                 issues.Add(Error("本次加工缺少可验证的编程几何，请先修正参数或补齐所需格式依据。"));
             else if (target is MprPocketOperation pocket &&
                 projection.Diagnostics.Any(item => item.Code == "MPR_GEOMETRY_POCKET_TOOL_TOO_LARGE"))
@@ -357,7 +357,7 @@ public sealed class MprMachiningSession
         // 每个字段都可能引用所有权不明或不适用的引用；它们必须进入此目标自身的判定，
         // 并阻止只改无关 TNO 的候选应用或保存。
         foreach (var field in target.Source.Fields)
-            if (field.State is (MprFieldState.MissingOptional or MprFieldState.Unknown or MprFieldState.Ignored) &&
+            if (field.State is (MprFieldState.MissingOptional or MprFieldState.Unresolved or MprFieldState.Ignored) &&
                 field.Definition?.Category is not (MprFieldCategory.DifferInline or MprFieldCategory.BoolText)
                 // 与源值无法真正确定的标签必须独立于生成目标处理，不能再被笼统的“缺少几何”掩盖。
                 && IsEffective(target, field.Definition?.RawKey ?? field.Key))
@@ -482,7 +482,7 @@ public sealed class MprMachiningSession
 
         // TV also counts as absent when the workpiece thickness itself is absent.
         bool Absent(MprField field) =>
-            field.State == MprFieldState.Absent || field.Key == "TV" && thickness?.State == MprFieldState.Absent;
+            field.State == MprFieldState.Missing || field.Key == "TV" && thickness?.State == MprFieldState.Missing;
         bool IsDisabled(MprField field) =>
             Absent(field) && IsScoringDisabled(saw, field);
         // Moves one value from the style being left (source key) to the style being entered
@@ -650,7 +650,7 @@ public sealed class MprMachiningSession
     /// </summary>
     private static bool IsEffective(MprOperation operation, string key)
     {
-        if (operation.Activation == MprActivationState.Enabled && key is "EN" or "??") return false;
+        if (operation.Activation == MprActivationState.Active && key is "EN" or "??") return false;
         // 空深度在格式中是通孔，影响几何/代码 TI，但不是可写的 TI 字段。
         if (operation is MprVerticalDrillingOperation { IsDepthEffective: false } && key == "TI") return false;
         // Spacing AB matters only with a length LA or more than one copy.
@@ -662,7 +662,7 @@ public sealed class MprMachiningSession
         if (operation is MprDrillingOperation && key is "ZT" or "RM" or "VW") return MprMachiningParameters.Field(operation, operation is MprHorizontalDrillingOperation ? "BM2" : "BM")?.Text == "BMR";
         // Horizontal WI matters only when the direction is angled.
         if (operation is MprHorizontalDrillingOperation horizontal && key == "WI")
-            return horizontal.Direction.TryGetValue(out var direction) && direction == MprHorizontalDrillingDirection.Angled;
+            return horizontal.Direction.TryGetValue(out var direction) && direction == MprHorizontalDrillingDirection.FreeAngle;
         if (operation is MprVerticalSawingOperation saw)
         {
             // MV and VT matter only when the scoring field of the current style is present and not
@@ -675,5 +675,5 @@ public sealed class MprMachiningSession
     /// All validation errors share one code and stage and point at the field's source, section and
     /// definition when a field is given.
     /// </summary>
-    private static MprDiagnostic Error(string message, MprField? field = null) => new MprDiagnostic("MPR_MACHINING_INVALID", MprDiagnosticSeverity.Error, MprDiagnosticStage.Validation, message, field?.Source, field?.SectionId, field?.Definition?.Id, null, null);
+    private static MprDiagnostic Error(string message, MprField? field = null) => new MprDiagnostic("MPR_MACHINING_INVALID", MprDiagnosticSeverity.Error, MprDiagnosticStage.Editing, message, field?.Source, field?.SectionId, field?.Definition?.Id, null, null);
 }

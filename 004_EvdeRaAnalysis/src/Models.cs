@@ -17,7 +17,7 @@ namespace EvdeRa.Analysis;
 
 public sealed record MprAnalysisOptions
 {
-    public MprAnalysisVolume Volume { get; init; } = MprAnalysisVolume.Solid;
+    public MprAnalysisVolume Volume { get; init; } = MprAnalysisVolume.Material;
     public double? MinimumClearance { get; init; }
     public CollisionTolerance Tolerance { get; init; } = CollisionTolerance.Default;
     public IReadOnlyList<MprOperationId> ExcludedOperations { get; init; } = [];

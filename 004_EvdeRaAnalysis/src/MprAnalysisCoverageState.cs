@@ -1,5 +1,5 @@
 /*
- * Five coverage states, with Checked as the zero default value.
+ * Six coverage states, with Checked as the zero default value.
  */
 namespace EvdeRa.Analysis;
 
@@ -10,4 +10,5 @@ public enum MprAnalysisCoverageState
     Excluded = 2,
     Partial = 3,
     Unavailable = 4,
+    NotGeometric = 5,
 }

@@ -55,7 +55,7 @@ public sealed class MprAnalysisReport
     public MprGeometrySnapshotId GeometrySnapshotId { get; }
     /// <summary>Gets the exact analysis policy used for <see cref="SnapshotId"/>.</summary>
     public MprAnalysisOptions Options { get; }
-    /// <summary>Gets Complete, Limited or Faulted execution coverage.</summary>
+    /// <summary>Gets Completed or LimitReached execution coverage.</summary>
     public MprAnalysisExecution Execution { get; }
     /// <summary>Gets the 3D contour cross-face assessment.</summary>
     public MprCrossFaceAnalysis CrossFace { get; }
@@ -67,11 +67,11 @@ public sealed class MprAnalysisReport
     public IReadOnlyList<MprMaterialRelation> Relations { get; }
     /// <summary>Gets distinct diagnostics from geometry and analysis stages in deterministic order.</summary>
     public IReadOnlyList<MprDiagnostic> Diagnostics { get; }
-    /// <summary>Gets whether Complete execution has available cross-face analysis and every coverage record is complete or inactive.</summary>
+    /// <summary>Gets whether Complete execution has available cross-face analysis and every coverage record is checked or inactive.</summary>
     public bool IsCoverageComplete =>
-        Execution == MprAnalysisExecution.Complete
+        Execution == MprAnalysisExecution.Completed
         && CrossFace != MprCrossFaceAnalysis.Unavailable
-        && Coverage.All(item => item.State is MprAnalysisCoverageState.Complete or MprAnalysisCoverageState.Inactive);
+        && Coverage.All(item => item.State is MprAnalysisCoverageState.Checked or MprAnalysisCoverageState.Inactive);
     /// <summary>Determines whether this report is for the exact supplied geometry and, when omitted, default analysis options.</summary>
     public bool IsCurrentFor(MprGeometryDocument geometry, MprAnalysisOptions? options = null)
         => (options ?? new MprAnalysisOptions()).Fingerprint(geometry.SnapshotId) == SnapshotId;

@@ -33,7 +33,7 @@ public sealed class MprAnalysisSummary
         ClearanceViolationPairs = report.Relations.Count(item => item.HasClearanceViolation);
         UnresolvedPairs = report.Relations.Count(item => !item.IsComplete);
         OutsideInstances = report.Boundaries.Count(item =>
-            item.Facts.Relation is MprBoundaryRelation.MonitoringOutside or MprBoundaryRelation.MillingOutside);
+            item.Facts.Relation is MprBoundaryRelation.PartiallyOutside or MprBoundaryRelation.FullyOutside);
         GlobalCoverageIssues = report.Coverage.Count(item => item.Target is null);
     }
     /// <summary>Gets the number of operation IDs; each is represented once by its strongest observed state.</summary>

@@ -487,15 +487,15 @@ public static class MprBatch
                 }
             }
             // No read document means Failed; any failed read, pairing, projection, analysis or
-            // check gives PartiallySucceeded; otherwise Succeeded. For example a pair whose back
-            // failed to read is PartiallySucceeded, and a pairing-ambiguity issue alone does not
+            // check gives PartialFailure; otherwise Completed. For example a pair whose back
+            // failed to read is PartialFailure, and a pairing-ambiguity issue alone does not
             // lower the state.
             var state = documents.Count == 0
                 ? MprBatchItemState.Failed
                 : (preparationFailed || files.Any(file => file.State == MprBatchFileState.Failed)
                    || evaluation.State == MprBatchEvaluationState.Failed)
-                    ? MprBatchItemState.PartiallySucceeded
-                    : MprBatchItemState.Succeeded;
+                    ? MprBatchItemState.PartialFailure
+                    : MprBatchItemState.Completed;
             return Result(index, operation, state, files, reports, issues, evaluation);
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)

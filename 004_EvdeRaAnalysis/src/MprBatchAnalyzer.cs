@@ -127,6 +127,7 @@ public static class MprBatchAnalyzer
         // The non-generic report carries over the enumeration flag, the cancellation flag, the
         // items and the issues; only the result type differs.
         return new MprBatchReport(
+            MprBatchOperation.Analyze,
             result.EnumerationComplete,
             result.Cancelled,
             result.Items,
@@ -188,7 +189,7 @@ public static class MprBatchAnalyzer
         // it, so the report still lists every group at its index.
         MprBatchItemResult<TResult>[] results = units.Select(
             (unit, index) => Result<TResult>(index, MprBatchItemState.NotRun,
-                unit.Files.Select(static file => new MprBatchFileResult(file.Path, file.Side, MprBatchFileState.NotRun)),
+                unit.Files.Select(static file => new MprBatchFileResult(file.Path, file.Side, MprBatchFileState.NotRun, null)),
                 [], unit.Issues,
                 new MprBatchEvaluation<TResult>(MprBatchEvaluationState.NotRun, default!))).ToArray();
         // One slot per group lets concurrent progress failures be stored without locking; empty
@@ -221,7 +222,7 @@ public static class MprBatchAnalyzer
         // The cancellation flag is read after the loop, so a cancel that arrives after the last
         // group finished still marks the report cancelled; selection issues are copied and listed
         // before progress issues.
-        return new MprBatchReport<TResult>(selection.Complete, token.IsCancellationRequested, results,
+        return new MprBatchReport<TResult>(MprBatchOperation.Analyze, selection.Complete, token.IsCancellationRequested, results,
             selection.Issues.Select(static item => new MprBatchIssue(item.Code, item.Path, item.Message))
                 .Concat(progressIssues.OfType<MprBatchIssue>()));
     }
@@ -240,7 +241,7 @@ public static class MprBatchAnalyzer
     {
         // Each file's state starts as NotRun and is replaced in place through record
         // with-expressions as its read succeeds, fails or is cancelled.
-        MprBatchFileResult[] files = input.Select(static file => new MprBatchFileResult(file.Path, file.Side, MprBatchFileState.NotRun)).ToArray();
+        MprBatchFileResult[] files = input.Select(static file => new MprBatchFileResult(file.Path, file.Side, MprBatchFileState.NotRun, null)).ToArray();
         // Pairing issues from grouping come first, ahead of read, analysis and evaluation issues.
         var issues = new List<MprBatchIssue>(initialIssues);
         var documents = new List<MprBatchDocument>();
@@ -342,7 +343,7 @@ public static class MprBatchAnalyzer
             {
                 try
                 {
-                    var context = new MprBatchEvaluationContext(index, files, documents, program, reports, issues, geometries, boardGeometry);
+                    var context = new MprBatchEvaluationContext(index, MprBatchOperation.Analyze, files, documents, program, reports, issues, geometries, boardGeometry);
                     evaluation = new MprBatchEvaluation<TResult>(MprBatchEvaluationState.Succeeded, evaluate(context, token));
                 }
                 catch (OperationCanceledException) when (token.IsCancellationRequested)
@@ -360,14 +361,14 @@ public static class MprBatchAnalyzer
             }
 
             // Failed when there is no report and no successful evaluation, e.g. every read failed;
-            // PartialSucceeded when something failed but a report or successful evaluation exists,
-            // e.g. analysis threw yet evaluate returned; otherwise Succeeded. Without evaluate,
+            // PartialFailure when something failed but a report or successful evaluation exists,
+            // e.g. analysis threw yet evaluate returned; otherwise Completed. Without evaluate,
             // only the reports and failures decide.
             MprBatchItemState state = reports.Count == 0 && evaluation.State != MprBatchEvaluationState.Succeeded
                 ? MprBatchItemState.Failed
                 : analysisFailed || files.Any(static file => file.State == MprBatchFileState.Failed) || evaluation.State == MprBatchEvaluationState.Failed
-                    ? MprBatchItemState.PartialSucceeded
-                    : MprBatchItemState.Succeeded;
+                    ? MprBatchItemState.PartialFailure
+                    : MprBatchItemState.Completed;
             return Result(index, state, files, reports, issues, evaluation);
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
@@ -389,7 +390,7 @@ public static class MprBatchAnalyzer
         IEnumerable<MprAnalysisReport> reports,
         IEnumerable<MprBatchIssue> issues,
         MprBatchEvaluation<TResult> evaluation) =>
-        new(index, state, Array.AsReadOnly(files.ToArray()),
+        new(index, MprBatchOperation.Analyze, state, Array.AsReadOnly(files.ToArray()),
             Array.AsReadOnly(reports.ToArray()), Array.AsReadOnly(issues.ToArray()), evaluation);
 
     /// <summary>

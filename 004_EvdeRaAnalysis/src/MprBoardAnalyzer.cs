@@ -58,7 +58,7 @@ public static class MprBoardAnalyzer
         var crossFace = documents.Count switch
         {
             < 2 => MprCrossFaceAnalysis.NotRequested,
-            _ when geometry.HasUnifiedCoordinates => MprCrossFaceAnalysis.CheckedControlledFlipOnly,
+            _ when geometry.HasUnifiedCoordinates => MprCrossFaceAnalysis.Included,
             _ => MprCrossFaceAnalysis.Unavailable,
         };
         // With unified coordinates, the features of both faces share one space and use world
@@ -131,9 +131,9 @@ public static class MprBoardAnalyzer
                     : projection.State switch
                     {
                         MprProjectionState.NotGeometric => MprAnalysisCoverageState.NotGeometric,
-                        MprProjectionState.Exact when projection.Instances.Count == 0 => MprAnalysisCoverageState.NotGeometric,
-                        MprProjectionState.Exact => MprAnalysisCoverageState.Checked,
-                        MprProjectionState.Approximate => MprAnalysisCoverageState.Partial,
+                        MprProjectionState.Complete when projection.Instances.Count == 0 => MprAnalysisCoverageState.NotGeometric,
+                        MprProjectionState.Complete => MprAnalysisCoverageState.Checked,
+                        MprProjectionState.Partial => MprAnalysisCoverageState.Partial,
                         _ => MprAnalysisCoverageState.Unavailable,
                     };
                 coverage.Add(new MprAnalysisCoverage(
@@ -205,8 +205,8 @@ public static class MprBoardAnalyzer
                     ? MprAnalysisCoverageState.Checked
                     : item.Material.State switch
                     {
-                        MprMaterialVolumeState.Exact when item.Material.Coverage == MprMaterialCoverage.FullPath => MprAnalysisCoverageState.Checked,
-                        MprMaterialVolumeState.Exact => MprAnalysisCoverageState.Partial,
+                        MprMaterialVolumeState.Verified when item.Material.Coverage == MprMaterialCoverage.Complete => MprAnalysisCoverageState.Checked,
+                        MprMaterialVolumeState.Verified => MprAnalysisCoverageState.Partial,
                         _ => MprAnalysisCoverageState.Unavailable,
                     };
                 coverage.Add(new MprAnalysisCoverage(
@@ -219,7 +219,7 @@ public static class MprBoardAnalyzer
             // Only exact material volumes become collision bodies. Each component carries the
             // index of its feature within items as its group, so all solids of one feature share a
             // group and contacts can be folded back to features.
-            var components = items.SelectMany((entry, index) => entry.Material.State != MprMaterialVolumeState.Exact
+            var components = items.SelectMany((entry, index) => entry.Material.State != MprMaterialVolumeState.Verified
                     ? []
                     : entry.Material.Components.Select(component => new ComponentEntry(entry, component, index)))
                 .ToArray();
@@ -265,8 +265,8 @@ public static class MprBoardAnalyzer
                     components[pair.SecondIndex].Component.SourcePartIndex,
                     pair.Contact)).ToArray();
                 var hasUnsupported = parts.Any(part => part.Contact.Relation == CollisionRelation.Unsupported);
-                var hasViolation = parts.Any(part => part.Contact.Relation == CollisionRelation.Interference);
-                var hasClearance = parts.Any(part => part.Contact.Relation == CollisionRelation.Disjoint);
+                var hasViolation = parts.Any(part => part.Contact.Relation == CollisionRelation.Overlapping);
+                var hasClearance = parts.Any(part => part.Contact.Relation == CollisionRelation.Separated);
                 // Min over the nullable distances gives null when no contact reports a distance.
                 var distance = parts.Where(part => part.Contact.Distance is not null).Min(part => part.Contact.Distance);
                 // A relation is certain only if this run did not reach its limit, no contact is
@@ -275,8 +275,8 @@ public static class MprBoardAnalyzer
                 // relation in this space uncertain.
                 var certain = !report.LimitReached
                     && !hasUnsupported
-                    && first.Material.Coverage == MprMaterialCoverage.FullPath
-                    && second.Material.Coverage == MprMaterialCoverage.FullPath
+                    && first.Material.Coverage == MprMaterialCoverage.Complete
+                    && second.Material.Coverage == MprMaterialCoverage.Complete
                     && !report.InvalidBodies.Any(index => components[index].Group == group.Key.Item1 || components[index].Group == group.Key.Item2);
                 // Interference forces a distance of 0; otherwise the distance is reported only
                 // when the relation is certain.
@@ -325,7 +325,7 @@ public static class MprBoardAnalyzer
         return new MprAnalysisReport(
             snapshot,
             settings,
-            limited ? MprAnalysisExecution.Partial : MprAnalysisExecution.Completed,
+            limited ? MprAnalysisExecution.LimitReached : MprAnalysisExecution.Completed,
             crossFace,
             coverage.Distinct(),
             boundaries,
