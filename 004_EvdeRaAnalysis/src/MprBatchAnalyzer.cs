@@ -294,9 +294,9 @@ public static class MprBatchAnalyzer
 
             try
             {
-                // A program is built only when at least one document loaded; a side that is
-                // missing or failed to read is passed as null.
-                if (documents.Any())
+                // A program is built only when at least one loaded document has a side; a side
+                // that is missing or failed to read is passed as null.
+                if (documents.Any(static item => item.Side is not null))
                     program = MprBoardProgram.FromDocuments(
                         documents.SingleOrDefault(static item => item.Side == MprBoardSide.Front)?.Document,
                         documents.SingleOrDefault(static item => item.Side == MprBoardSide.Back)?.Document,
