@@ -13,7 +13,7 @@ Console.WriteLine($"1 read: {document.Sections.Count} sections, {document.Macros
 try { MprFile.Read(" "); } catch (ArgumentException error) { Console.WriteLine($"1 blank path refused: {error.GetType().Name}"); }
 var restored = MprFile.RestoreSource(document.Source.Bytes, document.Source.SourceIdentity, document.Source.Decoding);
 Console.WriteLine($"2 round-trip: {(restored.GetText() == File.ReadAllText(path) ? "exact" : "differs")}, {restored.ByteLength} bytes");
-var rebound = MprFile.Rebind(document, new MprRuntimeContext());
+var rebound = MprFile.Rebind(document, MprRuntimeContext.ForMirror(true, false));
 Console.WriteLine($"3 rebind: snapshot {(rebound.SnapshotId == document.SnapshotId ? "kept" : "changed")}, {rebound.Operations.Count} operations");
 
 // 4-6: semantic model, contours, coordinate systems.
@@ -23,7 +23,9 @@ foreach (var contour in document.Contours)
 Console.WriteLine($"6 coordinate systems: {document.CoordinateSystems.Count}");
 
 // 7-10: geometry, board program and geometry, tool catalog, contour path compensation.
-var catalog = MprToolCatalog.LoadWoodWopXml(Path.Combine(folder, "tools.xml"));
+// The tool catalog is the tools.xml beside the file, when there is one.
+var toolsPath = Path.Combine(folder, "tools.xml");
+var catalog = File.Exists(toolsPath) ? MprToolCatalog.LoadWoodWopXml(toolsPath) : new MprToolCatalog([]);
 var geometry = MprGeometry.Project(document, new MprGeometryOptions { ToolCatalog = catalog, BuildContourMillingMaterial = true });
 Console.WriteLine($"7 geometry: {geometry.Features.Count} features, {geometry.Drillings.Count} drillings, {geometry.Contours.Sum(item => item.Segments.Count)} contour segments");
 foreach (var drilling in geometry.Drillings)
