@@ -20,7 +20,7 @@ Console.WriteLine($"3 rebind: snapshot {(rebound.SnapshotId == document.Snapshot
 Console.WriteLine($"4 semantic: workpiece {document.Workpiece?.Length.EffectiveValue}x{document.Workpiece?.Width.EffectiveValue}x{document.Workpiece?.Thickness.EffectiveValue}, operations {string.Join(", ", document.Operations.Select(item => item.GetType().Name))}");
 foreach (var contour in document.Contours)
     Console.WriteLine($"5 contour {contour.Number}: {string.Join(" ", contour.Elements.Select(item => item.PrimaryCommand))}");
-Console.WriteLine($"6 coordinate systems: {document.CoordinateSystems.Count}");
+Console.WriteLine($"6 coordinate systems: {string.Join("; ", document.CoordinateSystems.Select(item => $"{item.Id.UntypedValue} {item.State}, X axis {item.LocalToSide?.XAxis}"))}");
 
 // 7-10: geometry, board program and geometry, tool catalog, contour path compensation.
 // The tool catalog is the tools.xml beside the file, when there is one.
@@ -28,8 +28,7 @@ var toolsPath = Path.Combine(folder, "tools.xml");
 var catalog = File.Exists(toolsPath) ? MprToolCatalog.LoadWoodWopXml(toolsPath) : new MprToolCatalog([]);
 var geometry = MprGeometry.Project(document, new MprGeometryOptions { ToolCatalog = catalog, BuildContourMillingMaterial = true });
 Console.WriteLine($"7 geometry: {geometry.Features.Count} features, {geometry.Drillings.Count} drillings, {geometry.Contours.Sum(item => item.Segments.Count)} contour segments");
-foreach (var drilling in geometry.Drillings)
-    Console.WriteLine($"7   drilling at ({drilling.Entry.X}, {drilling.Entry.Y}, {drilling.Entry.Z}) to ({drilling.End.X}, {drilling.End.Y}, {drilling.End.Z}), diameter {drilling.Diameter}");
+Console.WriteLine($"7 drillings: {string.Join("; ", geometry.Drillings.Select(item => $"({item.Entry.X}, {item.Entry.Y}, {item.Entry.Z}) to ({item.End.X}, {item.End.Y}, {item.End.Z}) d{item.Diameter}"))}");
 var identified = MprBoardProgram.TryIdentifyFile(path, out var pairKey, out var side);
 var loaded = await MprBoardProgram.LoadForFileAsync(path);
 var board = MprBoardGeometry.Project(MprBoardProgram.FromDocuments(document), new MprGeometryOptions { ToolCatalog = catalog });
