@@ -20,10 +20,9 @@ internal static class MprFileCommitter
         var source = output.Source ?? output.Baseline;
         if (!output.CanWrite)
             return new(MprSaveState.NotCommitted, source.ActualPath ?? source.SourceIdentity, null, source, output, output.Diagnostics);
-        var samePath = options.OutputPath is null;
         var target = Path.GetFullPath(options.OutputPath ?? source.ActualPath
             ?? throw new ArgumentException("没有文件路径的源需要指定输出路径。", nameof(options)));
-        samePath |= source.ActualPath is not null && target == Path.GetFullPath(source.ActualPath);
+        var samePath = source.ActualPath is not null && target == Path.GetFullPath(source.ActualPath);
         // The file on disk must still be the save baseline; a new path must not exist yet unless
         // the caller names the content it may replace.
         var expected = options.OverwriteTarget ?? (samePath ? output.PersistenceBaseline : null);
@@ -60,7 +59,7 @@ internal static class MprFileCommitter
         }
 
         MprSaveResult NotCommitted(string code, string message) => new(MprSaveState.NotCommitted, target, null, source, output,
-            [.. output.Diagnostics, new MprDiagnostic(code, MprDiagnosticSeverity.Error, MprDiagnosticStage.Editing, message)]);
+            [.. output.Diagnostics, MprEditSession.Error(code, message)]);
     }
 
     /// <summary>
