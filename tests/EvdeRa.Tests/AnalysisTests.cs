@@ -38,7 +38,10 @@ public class AnalysisTests
 
         var read = await MprBatch.ReadAsync(folder);
         var projected = await MprBatch.ProjectAsync(folder);
-        var checkedBatch = await MprBatch.AnalyzeAsync(folder, new MprOverlapCheck().Check);
+        var checkedBatch = await MprBatch.AnalyzeAsync(folder, (context, _) => context.Reports
+            .SelectMany(report => report.Relations.Where(relation => relation.HasOverlap)
+                .SelectMany(relation => new[] { context.ResolveTarget(report, relation.First), context.ResolveTarget(report, relation.Second) }))
+            .OfType<MprBatchTarget>().ToList());
         var analyzed = await MprBatchAnalyzer.AnalyzeAsync(folder);
 
         Assert.Equal([MprBatchItemState.Completed, MprBatchItemState.Completed, MprBatchItemState.Failed], read.Items.Select(item => item.State));
