@@ -227,6 +227,20 @@ internal static class MprContourPathCompensator
             offset[next] = joinedNext;
         }
 
+        // A join point that lies past a line shorter than the offset turns that line around, and
+        // the tool would gouge the corner.
+        for (int index = 0; index < offset.Count; index++)
+        {
+            if (source[index].Kind == MprContourSegmentKind.Line
+                && TryNormalize(source[index].LocalStart, source[index].LocalEnd, out var programmed)
+                && TryNormalize(offset[index].LocalStart, offset[index].LocalEnd, out var joined)
+                && (programmed.X * joined.X) + (programmed.Y * joined.Y) < 0)
+            {
+                failure = $"$E{source[index].Source.Number} 短于补偿偏置，补偿后反向，刀具会过切。";
+                return false;
+            }
+        }
+
         if (!IsContinuous(offset, closed))
         {
             failure = "补偿后的刀心候选路径不连续。";

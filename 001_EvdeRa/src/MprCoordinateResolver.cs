@@ -127,7 +127,7 @@ internal sealed class MprCoordinateResolver
         PlaneDefinition? candidate = value[0] switch
         {
             '0' => new PlaneDefinition(new Point3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0), new Vector3(0, 0, 1), _length, _width),
-            'A' when _length is double L => new PlaneDefinition(new Point3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 0, 1), new Vector3(0, -1, 0), _length, _thickness),
+            'A' => new PlaneDefinition(new Point3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 0, 1), new Vector3(0, -1, 0), _length, _thickness),
             'B' when _length is double L => new PlaneDefinition(new Point3(L, 0, 0), new Vector3(0, 1, 0), new Vector3(0, 0, 1), new Vector3(1, 0, 0), _width, _thickness),
             'C' when _length is double L && _width is double W => new PlaneDefinition(new Point3(L, W, 0), new Vector3(-1, 0, 0), new Vector3(0, 0, 1), new Vector3(0, 1, 0), _length, _thickness),
             'D' when _width is double W => new PlaneDefinition(new Point3(0, W, 0), new Vector3(0, -1, 0), new Vector3(0, 0, 1), new Vector3(-1, 0, 0), _width, _thickness),

@@ -1249,9 +1249,10 @@ public static class MprGeometry
         }
         if (!operation.CAngle.TryGetValue(out var c)) return false;
         var radians = (c % 360d) * (Math.PI / 180d);
-        // In free mode the step lies in XY, perpendicular to the horizontal part of the tool axis.
-        // C 0 gives (0,-interval,0); C 90 gives roughly (interval,0,0).
-        step = new Vector3(Math.Sin(radians) * interval, -Math.Cos(radians) * interval, 0);
+        // In free mode the step lies in XY, the horizontal part of the tool axis rotated by -90
+        // degrees, as for horizontal drilling. C 0 gives (0,-interval,0); C 90 gives roughly
+        // (-interval,0,0).
+        step = new Vector3(-Math.Sin(radians) * interval, -Math.Cos(radians) * interval, 0);
         return true;
     }
 
@@ -1514,7 +1515,7 @@ internal static class MprPocketPreview {
         // against.
         if (pocket.EffectiveCornerRadius is null
             && (tool is not null || (pocket.Operation.CornerRadius.IsPresent && pocket.CornerRadius != 0))) return Special("圆角半径无法确定或与实际刀具不匹配。", radius);
-        if (pocket.SideStartCenter is not { } start || pocket.Depth is not > 0 || radius is not > Tolerance) return Special("袋铣示意需要已确定的起始高度、正长宽和正深度。", radius);
+        if (pocket.SideStartCenter is not { } start || pocket.Length is not > 0 || pocket.Width is not > 0 || pocket.Depth is not > 0 || radius is not > Tolerance) return Special("袋铣示意需要已确定的起始高度、正长宽和正深度。", radius);
         if (pocket.Operation.Source.Get(MprPocketDefinitions.Direction).EffectiveValue is not int direction || direction is < 0 or > 1)
             return Special("袋铣铣削方向 DS 无法确定或尚不支持。", radius);
         if (pocket.Operation.Source.Get(MprPocketDefinitions.Lateral).EffectiveValue is not double overlap || overlap is < 0 or > 100)
@@ -1548,8 +1549,8 @@ internal static class MprPocketPreview {
         var halfSpan = Math.Min(pocket.Length!.Value, pocket.Width!.Value) / 2;
         var overlapStep = 2 * radius.Value * overlap / 100;
         // L=40, W=20, radius 4, overlap 50: halfSpan 10, step 4, rings ceil(6/4)+1 = 3, at offsets
-        // 10, 6 and 4.
-        var rings = overlap == 0 ? 1 : Math.Ceiling((halfSpan - radius.Value) / overlapStep) + 1;
+        // 10, 6 and 4. A radius past the half span still gets the one ring that overlap 0 gets.
+        var rings = overlap == 0 ? 1 : Math.Max(1, Math.Ceiling((halfSpan - radius.Value) / overlapStep) + 1);
         // Compares passes times rings, not the full segment count, so Add can still run out and
         // return through Too.
         if (!double.IsFinite(passes * rings) || passes * rings > execution.RemainingPreviewSegments)

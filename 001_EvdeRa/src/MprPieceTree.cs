@@ -54,7 +54,7 @@ internal sealed class MprPieceTree
             token.ThrowIfCancellationRequested();
             if (output.Text is { } replacement)
             {
-                AddInsertion(pieces, replacement, output.Encoding, token);
+                AddInsertion(pieces, replacement.Substring(output.Offset, output.Length), output.Encoding, token);
                 continue;
             }
 

@@ -100,13 +100,18 @@ public class ReadingTests
     public void GeometryProjectsDrillingAxesIntoTheBoard()
     {
         var horizontal = "\r\n<103\r\nXA=\"0\"\r\nYA=\"200\"\r\nZA=\"9.5\"\r\nTI=\"30\"\r\nDU=\"8\"\r\nAN=\"1\"\r\nBM=\"XP\"\r\n";
+        var angled = "\r\n<104\r\nXA=\"100\"\r\nYA=\"100\"\r\nZA=\"19\"\r\nTI=\"10\"\r\nDU=\"8\"\r\nAN=\"2\"\r\nAB=\"32\"\r\nWI=\"90\"\r\nCA=\"45\"\r\n";
         var geometry = MprGeometry.Project(Mpr.Read(Board.Replace("!\r\n", horizontal + "!\r\n")));
+        var series = MprGeometry.Project(Mpr.Read(Mpr.Program(angled))).Drillings;
+        var (step, axis) = (series[1].Entry - series[0].Entry, series[0].End - series[0].Entry);
 
         Assert.Equal(3, geometry.Drillings.Count);
         Assert.Equal(new Point3(50, 50, 19), geometry.Drillings[0].Entry);
         Assert.Equal(new Point3(50, 50, 9), geometry.Drillings[0].End);
         Assert.Equal(new Point3(30, 200, 9.5), geometry.Drillings[2].End);
         Assert.Equal(new MprSize3(600, 400, 19), geometry.Workpiece.Size);
+        Assert.Equal(32, step.Length, 9);
+        Assert.Equal(0, (step.X * axis.X) + (step.Y * axis.Y), 9);
         Assert.Throws<ArgumentOutOfRangeException>(() => MprGeometry.Project(geometry.Document, new MprGeometryOptions { MaxPathSegments = 0 }));
     }
 
@@ -156,12 +161,15 @@ public class ReadingTests
 
         var left = Compensate("WRKL", Mpr.Tools());
         var right = Compensate("WRKR", Mpr.Tools());
+        var shortInsideCorner = MprGeometry.Project(Mpr.Read(Mpr.Program(Mpr.Contour[..Mpr.Contour.IndexOf("KA")] + "KL\r\nX=300\r\nY=104\r\nZ=0\r\n\r\n$E3\r\nKL\r\nX=100\r\nY=104\r\nZ=0\r\n",
+            Mpr.Milling("WRKL").Replace("1:2", "1:3"))), new MprGeometryOptions { ToolCatalog = Mpr.Tools() }).ContourMillings[0].Compensation;
 
         Assert.Equal(MprContourMillingCompensationState.Resolved, left.State);
         Assert.Equal(new Point3(100, 106, 5), left.ToolCenterPathSegments[0].SideStart);
         Assert.Equal(new Point3(100, 94, 5), right.ToolCenterPathSegments[0].SideStart);
         Assert.Equal(106, right.ToolCenterPathSegments[1].Radius!.Value, 6);
         Assert.Equal(MprContourMillingCompensationState.NotEvaluated, Compensate("WRKL", null).State);
+        Assert.Equal(MprContourMillingCompensationState.Unsupported, shortInsideCorner.State);
     }
 
     [Fact]

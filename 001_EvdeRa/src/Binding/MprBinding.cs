@@ -75,9 +75,9 @@ internal sealed class VariableBinder
                 // case-insensitive.
                 if (entries[i] is not MprValueEntry declaration) continue; if (declaration.Key.Equals("KM", StringComparison.OrdinalIgnoreCase)) continue;
                 // A KM entry directly after a declaration gives it a display name. For entries [L,
-                // KM], L takes the KM text and the KM entry is skipped on the next pass. This
-                // lookahead matches only the exact key KM.
-                var displayName = (i + 1 < entries.Length && entries[i + 1] is MprValueEntry displayEntry && entries[i + 1].Key == "KM") ? displayEntry.Text : null;
+                // KM], L takes the KM text and the KM entry is skipped on the next pass. Like the
+                // skip, this lookahead matches the key KM case-insensitively.
+                var displayName = (i + 1 < entries.Length && entries[i + 1] is MprValueEntry displayEntry && entries[i + 1].Key.Equals("KM", StringComparison.OrdinalIgnoreCase)) ? displayEntry.Text : null;
                 var value = MprDynamicValueBinder.Bind(sectionId, declaration, engine, "MPR_VARIABLE");
                 var variable = new MprVariable(sectionId, declaration, displayName, value.State, value.NumericValue, value.Expression, value.Diagnostics);
                 // TryAdd keeps the first symbol for a name, so a header symbol or an earlier
