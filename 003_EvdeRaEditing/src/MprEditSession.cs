@@ -433,7 +433,7 @@ public sealed class MprEditSession
         Require(output.CanWrite && output.Owner == Identity && output.Revision == _revision && ReferenceEquals(output.Baseline, Source), "输出不属于当前草稿版本。");
         // History is pushed and redo cleared only when content actually differs; a same-content
         // output still resets pending edits and replaces the accepted changes.
-        if (output.Source.ContentFingerprint != Source.ContentFingerprint) { PushHistory(_undo); _redo.Clear(); }
+        if (output.Source.ContentFingerprint != Source.ContentFingerprint) { _redo.Clear(); PushHistory(_undo); }
         _acceptedChanges.Clear(); _acceptedChanges.AddRange(output.Changes);
         Adopt(output.Source, syntax);
     }
@@ -460,7 +460,7 @@ public sealed class MprEditSession
             if (result.State is MprSaveState.Unchanged or MprSaveState.Committed && result.Source is { } saved)
             {
                 // An Unchanged save or a commit of identical content leaves the history as it was.
-                if (result.State == MprSaveState.Committed && output.Source.ContentFingerprint != Source.ContentFingerprint) { PushHistory(_undo); _redo.Clear(); }
+                if (result.State == MprSaveState.Committed && output.Source.ContentFingerprint != Source.ContentFingerprint) { _redo.Clear(); PushHistory(_undo); }
                 // A saved source with a different identity clears both stacks, so no snapshot of
                 // the other identity can be restored.
                 if (saved.SourceIdentity != Source.SourceIdentity) { _undo.Clear(); _redo.Clear(); }

@@ -342,9 +342,9 @@ public sealed class MprMachiningSession
         // 可执行加工必须能投影成逻辑对象；禁用的铣削没有几何对象，但仍需要验证已确定的源字段。
         if (projection is not null) issues.AddRange(projection.Diagnostics);
         // 禁用的单孔仍可能绕过投影器中更早的 TI 语义诊断，因此此处也必须发布。
-        if (target.Activation != MprActivationState.Active)
+        if (target.Activation == MprActivationState.Active)
         {
-            // For an operation that is not enabled, a missing or uncertain projection, or an
+            // For an enabled operation, a missing or uncertain projection, or an
             // incomplete drilling projection, leaves its geometry unchecked, so that becomes an
             // error.
             if (projection is null || projection.State == MprProjectionState.Unavailable ||

@@ -85,6 +85,8 @@ public class EditingTests
         var fresh = MprMachiningParameters.DescribeNew(MprMachiningKind.VerticalDrilling);
         var candidate = session.PrepareUpdate(drilling, [new MprMachiningChange(MprMachiningParameter.Diameter, "10")]);
         session.Apply(candidate);
+        var unplaced = Mpr.Read(Mpr.Program(Mpr.Drill("50", "50", "10", extra: "KO=\"77\"\r\n")));
+        var withoutGeometry = new MprMachiningSession(unplaced).PrepareUpdate(unplaced.DrillingOperations[0], [new MprMachiningChange(MprMachiningParameter.Diameter, "10")]);
 
         Assert.Equal(MprMachiningKind.VerticalDrilling, MprMachiningParameters.Kind(drilling));
         Assert.Equal("8", described.Single(item => item.Parameter == MprMachiningParameter.Diameter).Text);
@@ -92,6 +94,7 @@ public class EditingTests
         Assert.True(candidate.CanApply);
         Assert.Equal(10, candidate.Document!.DrillingOperations[0].Diameter.Value);
         Assert.True(session.HasChanges);
+        Assert.False(withoutGeometry.CanApply);
         Assert.Throws<ArgumentOutOfRangeException>(() => MprMachiningParameters.DescribeNew((MprMachiningKind)1));
     }
 
