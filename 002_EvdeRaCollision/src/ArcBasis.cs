@@ -11,14 +11,14 @@ internal readonly record struct ArcBasis(Vector3 U, Vector3 V, Vector3 Normal, d
         var n = arc.PlaneNormal.Normalize();
         // U becomes the unit direction from Center to Start, and V lies 90° counterclockwise from
         // it about Normal.
-        var u = Cross(n, (arc.Start - arc.Center).Normalize()).Normalize();
-        var v = Cross(u, n).Normalize();
+        var v = Cross(n, (arc.Start - arc.Center).Normalize()).Normalize();
+        var u = Cross(v, n).Normalize();
         var d = arc.End - arc.Center;
-        var angle = Math.Atan2(Dot(d, u), Dot(d, v));
+        var angle = Math.Atan2(Dot(d, v), Dot(d, u));
         var progress = arc.End - arc.Start;
         // If End coincides with Start, the arc is taken as a full circle.
         var sweep = progress.Length <= 1e-8 ? Math.PI * 2 : ArcProgress(angle, arc.ArcDirection);
-        basis = new(v, u, n, sweep);
+        basis = new(u, v, n, sweep);
         // A sweep of NaN or at most 1e-12 reports failure.
         return sweep > 1e-12;
     }

@@ -80,9 +80,9 @@ internal static class ArcSweepContact
         var prismDelta = prism.StartCenter - arc.Center;
         var depthEnd = prismDelta + prismDepthAxis * prism.Depth;
         // 棱柱长、宽方向偏离弧平面的量按对应边长折算后，必须落在距离容差内。
-        var depthTransformTolerance = Math.Abs(Dot(lengthAxis, basis.Normal)) * prism.Length
+        var planeDeviation = Math.Abs(Dot(lengthAxis, basis.Normal)) * prism.Length
             + Math.Abs(Dot(widthAxis, basis.Normal)) * prism.Width;
-        if (!prismAxesAreOrthonormal || depthTransformTolerance > tolerance.Distance || !TryProjectDepth(basis.Normal, arcDepthAxis, arc.Depth, prismDelta, depthEnd, prismDepthAxis, prism.Depth, tolerance, out var depthOffset, out var axialOverlap))
+        if (!prismAxesAreOrthonormal || planeDeviation > tolerance.Distance || !TryProjectDepth(basis.Normal, arcDepthAxis, arc.Depth, prismDelta, depthEnd, prismDepthAxis, prism.Depth, tolerance, out var depthOffset, out var axialOverlap))
         {
             return CollisionContact.Unsupported(CollisionUnsupportedReason.AxesNotAligned);
         }
@@ -93,15 +93,14 @@ internal static class ArcSweepContact
         var cornerRadius = Math.Clamp(prism.CornerRadius, 0, Math.Min(prism.Length, prism.Width) / 2);
         var halfLength = Math.Max(0, prism.Length / 2 - cornerRadius);
         var halfWidth = Math.Max(0, prism.Width / 2 - cornerRadius);
-        var holeNormal = basis.Normal;
         // sign is -1 when length cross width points against the arc normal, so the rebuilt frame
         // keeps the prism's handedness.
-        var sign = Dot(Cross(lengthAxis, widthAxis), holeNormal) < 0 ? -1 : 1;
+        var sign = Dot(Cross(lengthAxis, widthAxis), basis.Normal) < 0 ? -1 : 1;
         // 把长、宽方向投影到弧平面内并对称正交化；偏差按半边长折算后须落在距离容差内。
-        var u = (Cross(holeNormal, Cross(lengthAxis, holeNormal)) + Cross(widthAxis, holeNormal) * sign).Normalize();
+        var u = (Cross(basis.Normal, Cross(lengthAxis, basis.Normal)) + Cross(widthAxis, basis.Normal) * sign).Normalize();
         // v comes out as u turned a quarter turn about the normal, in the sense that sign picks,
         // so after normalizing the pair is orthonormal and lies in the arc plane.
-        var v = (Cross(holeNormal, Cross(widthAxis, holeNormal)) + Cross(holeNormal, lengthAxis) * sign).Normalize();
+        var v = (Cross(basis.Normal, Cross(widthAxis, basis.Normal)) + Cross(basis.Normal, lengthAxis) * sign).Normalize();
         // The axes may be replaced only if moving the rectangle's outer edges by this much stays
         // within the distance tolerance.
         if ((u - lengthAxis).Length * (prism.Length / 2) + (v - widthAxis).Length * (prism.Width / 2) > tolerance.Distance)
@@ -116,8 +115,8 @@ internal static class ArcSweepContact
         // The local frame has the prism axis at its origin, so the arc center sits at minus
         // depthOffset. The arc's U and V are re-expressed in that frame, and the centerline radius
         // is used because both thicknesses are added back afterwards.
-        var arcArea = new LocalArc(new Point2(-Dot(depthOffset, lengthAxis), -Dot(depthOffset, widthAxis)), new Point2(Dot(basis.U, lengthAxis), Dot(basis.U, widthAxis)), new Point2(Dot(basis.V, lengthAxis), Dot(basis.V, widthAxis)), arc.CenterlineRadius, arc.ArcDirection, basis.SweepAngle);
-        var rectangularDistance = ArcToRectangleDistance(arcArea, halfLength, halfWidth);
+        var localArc = new LocalArc(new Point2(-Dot(depthOffset, lengthAxis), -Dot(depthOffset, widthAxis)), new Point2(Dot(basis.U, lengthAxis), Dot(basis.U, widthAxis)), new Point2(Dot(basis.V, lengthAxis), Dot(basis.V, widthAxis)), arc.CenterlineRadius, arc.ArcDirection, basis.SweepAngle);
+        var rectangularDistance = ArcToRectangleDistance(localArc, halfLength, halfWidth);
         return Classify(cornerRadius + arc.SweepRadius - rectangularDistance, axialOverlap, tolerance.Distance);
     }
 
@@ -222,15 +221,15 @@ internal static class ArcSweepContact
                 return ContainsAngle(Math.Atan2(Dot(point, arc.V), Dot(point, arc.U)));
             }
 
-            var horizontal = Math.Abs(offset);
-            if (horizontal > arc.Radius)
+            var edgeDistance = Math.Abs(offset);
+            if (edgeDistance > arc.Radius)
             {
                 return false;
             }
 
             // (R-h)(R+h) equals R²-h². For example, R 5 and h 3 give a root of 4, and both
             // crossings, at ±4, are tested.
-            var root = Math.Sqrt((arc.Radius - horizontal) * (arc.Radius + horizontal));
+            var root = Math.Sqrt((arc.Radius - edgeDistance) * (arc.Radius + edgeDistance));
             return OnEdgeAndArc(root) || OnEdgeAndArc(-root);
         }
 

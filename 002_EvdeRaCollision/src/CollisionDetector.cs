@@ -159,7 +159,7 @@ public static class CollisionDetector
 
         var active = new List<SweepItem>();
         var output = new List<CollisionPairContact>();
-        var requested = 0;
+        var pairTests = 0;
         foreach (var item in sweep)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -193,17 +193,17 @@ public static class CollisionDetector
             {
                 ref readonly var previous = ref activeSpan[offset];
                 cancellationToken.ThrowIfCancellationRequested();
-                // The limit is checked before counting, so requested never exceeds MaxPairTests.
+                // The limit is checked before counting, so pairTests never exceeds MaxPairTests.
                 // With a limit of 10, drawing an eleventh pair returns a truncated report with
-                // requested equal to 10.
-                if (requested >= resolved.MaxPairTests)
+                // pairTests equal to 10.
+                if (pairTests >= resolved.MaxPairTests)
                 {
-                    return new(true, requested, invalid, output);
+                    return new(true, pairTests, invalid, output);
                 }
 
                 // Every pair drawn from the active list counts, including pairs then skipped by
                 // group or by the box test.
-                requested++;
+                pairTests++;
                 // A negative group index means no group, so such a body is compared with every
                 // other body, even other bodies with negative indices.
                 if (group >= 0 && input[previous.Index].GroupIndex == group)
@@ -223,8 +223,8 @@ public static class CollisionDetector
 
                 // Each pair is evaluated and reported with the smaller input index first,
                 // whichever body came first in the sweep.
-                var ordered = Math.Min(previous.Index, item.Index);
-                var comparand = Math.Max(previous.Index, item.Index);
+                var firstIndex = Math.Min(previous.Index, item.Index);
+                var secondIndex = Math.Max(previous.Index, item.Index);
                 // A pair that involves a sentinel body is reported as a numerical failure without
                 // running any shape evaluator.
                 var contact = previous.IsUnbounded ||
@@ -232,8 +232,8 @@ public static class CollisionDetector
                         ? CollisionContact.Unsupported(
                             CollisionUnsupportedReason.NumericalFailure)
                         : EvaluateValidated(
-                            input[ordered].Solid,
-                            input[comparand].Solid,
+                            input[firstIndex].Solid,
+                            input[secondIndex].Solid,
                             resolved.Tolerance,
                             cancellationToken);
                 // Separated pairs are kept only within MaximumDistance plus
@@ -250,10 +250,10 @@ public static class CollisionDetector
                 // qualifying pair turns up.
                 if (output.Count >= resolved.MaxResults)
                 {
-                    return new(true, requested, invalid, output);
+                    return new(true, pairTests, invalid, output);
                 }
 
-                output.Add(new(ordered, comparand, contact));
+                output.Add(new(firstIndex, secondIndex, contact));
             }
 
             // The item joins the active list only after its own comparisons, so it is never paired
@@ -261,7 +261,7 @@ public static class CollisionDetector
             active.Add(item);
         }
 
-        return new(false, requested, invalid, output);
+        return new(false, pairTests, invalid, output);
     }
 
     private static SweepItem[] ChooseSweep(

@@ -43,8 +43,8 @@ internal static partial class ConvexContact
 
         // TryCreate casts any non-cylinder to a prism, which holds only because of the type check
         // above.
-        if (!ConvexShape.TryCreate(first, tolerance, out var routedFirst) ||
-            !ConvexShape.TryCreate(second, tolerance, out var routedSecond))
+        if (!ConvexShape.TryCreate(first, tolerance, out var firstShape) ||
+            !ConvexShape.TryCreate(second, tolerance, out var secondShape))
         {
             contact = CollisionContact.Unsupported(CollisionUnsupportedReason.InvalidGeometry);
             return true;
@@ -55,7 +55,7 @@ internal static partial class ConvexContact
         var scale = Math.Max(GetScale(first), GetScale(second));
         var (separatedTolerance, overlapTolerance) = GetTolerances(scale, tolerance);
         // The first search converges to the tighter overlap tolerance.
-        var initial = FindDistance(routedFirst, routedSecond, overlapTolerance);
+        var initial = FindDistance(firstShape, secondShape, overlapTolerance);
         if (!initial.Success)
         {
             contact = CollisionContact.Unsupported(CollisionUnsupportedReason.NumericalFailure);
@@ -87,8 +87,8 @@ internal static partial class ConvexContact
         var margin = Math.Max(separatedTolerance * 2, scale * 1e-12);
         // If either shape is too thin to shrink by margin, no interior test is possible and the
         // pair is reported as touching.
-        if (!routedFirst.TryShrink(margin, out var shrunkFirst) ||
-            !routedSecond.TryShrink(margin, out var shrunkSecond))
+        if (!firstShape.TryShrink(margin, out var shrunkFirst) ||
+            !secondShape.TryShrink(margin, out var shrunkSecond))
         {
             contact = Touching(initial);
             return true;
