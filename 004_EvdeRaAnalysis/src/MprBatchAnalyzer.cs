@@ -18,10 +18,10 @@ namespace EvdeRa.Analysis;
 /// 同名正反面会合并为一组并复用一次投影，异常按文件隔离。
 /// </summary>
 /// <remarks>
-/// 即使没有提供逐组检查，也只执行几何读取及 <see cref="MprBoardAnalyzer.Analyze(MprGeometryDocument, MprAnalysisSettings?, System.Threading.CancellationToken)"/>
+/// 即使没有提供逐组检查，也只执行几何读取及 <see cref="MprBoardAnalyzer.Analyze(MprGeometryDocument, MprAnalysisOptions?, System.Threading.CancellationToken)"/>
 /// 产生的固定 MPR 结果，不比较工单、图集或污染规则。重复路径、同目录多个同面候选、正反
 /// 配对不完整及 EEE 状态不一致会改变结果分组或报告问题，具体由 <see cref="MprBatchIssue"/>
-/// 与 <see cref="MprBoardProgram.Status"/> 表达。
+/// 与 <see cref="MprBoardProgram.PairStatus"/> 表达。
 ///
 /// 跨组排序使用与路径匹配一致的平台大小写规则；同一物理板的正反文件始终相邻且顺序固定，
 /// 因而线程数量不改变结果。实现不使用静态集合、进程级转换或本机配置写入。
@@ -33,7 +33,6 @@ namespace EvdeRa.Analysis;
 public static class MprBatchAnalyzer
 {
     /// <summary>只递归或仅读取顶层的 <c>.mpr</c> 文件，再按内建 Windows/Unix 规则确定性地分组。</summary>
-    /// <exception cref="MprFileSelectionException">根目录不存在或不可枚举。</exception>
     public static Task<MprBatchReport> AnalyzeAsync(string directory, MprBatchOptions? options = null, IProgress<MprBatchProgress>? progress = null, CancellationToken cancellationToken = default)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(directory);
@@ -122,7 +121,7 @@ public static class MprBatchAnalyzer
             evaluate: null,
             progress is null ? null :
                 update => progress.Report(new MprBatchProgress(
-                    update.FinishedItems, update.DiscoveredItems, (MprBatchItemResult)update.Item)),
+                    update.FinishedItems, update.DiscoveredItems, update.Item)),
             token).ConfigureAwait(false);
         // The non-generic report carries over the enumeration flag, the cancellation flag, the
         // items and the issues; only the result type differs.
@@ -161,13 +160,13 @@ public static class MprBatchAnalyzer
         {
             foreach (var pairGroup in directoryGroup.GroupBy(static file => file.Key ?? file.Path, comparer))
             {
-                var sides = pairGroup.ToArray();
+                var pairFiles = pairGroup.ToArray();
                 // A side seen twice makes the pairing unclear. Example: in one folder, two Front
                 // files and one Back file share a key; the side counts are 2 and 1, so all three
                 // become single-file groups, each with its own MPR_PAIRING_AMBIGUOUS issue.
-                if (sides.GroupBy(static file => file.Side).Any(static side => side.Count() > 1))
+                if (pairFiles.GroupBy(static file => file.Side).Any(static side => side.Count() > 1))
                 {
-                    foreach (Input file in sides)
+                    foreach (Input file in pairFiles)
                     {
                         units.Add(([file], [new MprBatchIssue("MPR_PAIRING_AMBIGUOUS", file.Path,
                             "同目录存在多个同面候选，仅检查当前文件内部关系。")]));
@@ -178,7 +177,7 @@ public static class MprBatchAnalyzer
 
                 // Otherwise the whole key group, with at most one file per side value, becomes one
                 // group; ProcessAsync's SingleOrDefault lookups rely on that.
-                units.Add((sides, []));
+                units.Add((pairFiles, []));
             }
         }
 

@@ -122,7 +122,7 @@ public static class MprBoardAnalyzer
                     continue;
                 }
 
-                analyzedSections.Add(((MprSection)projection.Operation.Source).Id);
+                analyzedSections.Add(projection.Operation.Source.Id);
                 // Exclusion takes priority over the projection state, and an exact projection with
                 // no instances counts as not geometric. The reason code is built from the state's
                 // name, so NotGeometric gives MPR_ANALYSIS_OPERATION_NOTGEOMETRIC.
@@ -200,8 +200,8 @@ public static class MprBoardAnalyzer
                 // exact volume is checked if it covers the full path and partial if it does not,
                 // and any other volume is unavailable. The volume's own reason code takes priority
                 // over the fallback codes, because ?? binds tighter than the conditional.
-                var notVolume = item.Feature.Boundary.Relation == MprBoundaryRelation.NotRequired;
-                var materialState = notVolume
+                var noBoardMaterial = item.Feature.Boundary.Relation == MprBoundaryRelation.NotRequired;
+                var materialState = noBoardMaterial
                     ? MprAnalysisCoverageState.Checked
                     : item.Material.State switch
                     {
@@ -212,7 +212,7 @@ public static class MprBoardAnalyzer
                 coverage.Add(new MprAnalysisCoverage(
                     item.Target,
                     materialState,
-                    notVolume ? "MPR_ANALYSIS_NO_BOARD_MATERIAL" : item.Material.ReasonCode
+                    noBoardMaterial ? "MPR_ANALYSIS_NO_BOARD_MATERIAL" : item.Material.ReasonCode
                         ?? (materialState == MprAnalysisCoverageState.Checked ? "MPR_ANALYSIS_MATERIAL_CHECKED" : "MPR_ANALYSIS_MAIN_PATH_ONLY")));
             }
 
