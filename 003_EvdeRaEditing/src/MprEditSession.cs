@@ -149,7 +149,7 @@ public sealed class MprEditSession
     /// Lists accepted changes first, then pending ones, then raw text edits as replacements with no
     /// section and an empty original text.
     /// </summary>
-    public IReadOnlyList<MprEditChange> Changes => (IReadOnlyList<MprEditChange>)_acceptedChanges.Concat(_changes.Values.Select(static item => item.Change)).Concat(_textEdits.Select(static item => new MprEditChange(null, string.Empty, false, MprEditKind.Replace, string.Empty, item.Text))).ToSnapshotList();
+    public IReadOnlyList<MprEditChange> Changes => _acceptedChanges.Concat(_changes.Values.Select(static item => item.Change)).Concat(_textEdits.Select(static item => new MprEditChange(null, string.Empty, false, MprEditKind.Replace, string.Empty, item.Text))).ToSnapshotList();
 
     public void Set<T>(MprField<T> field, T value)
     {
@@ -297,8 +297,8 @@ public sealed class MprEditSession
         for (var i = 0; i < entries.Count - 1; i++)
             if (ReferenceEquals(entries[i], variable.Source))
             {
-                if (entries[i + 1] is MprValueEntry warmup && warmup.Key == "KM")
-                    RemoveEntry(section, warmup);
+                if (entries[i + 1] is MprValueEntry displayName && displayName.Key == "KM")
+                    RemoveEntry(section, displayName);
                 break;
             }
     }

@@ -100,7 +100,7 @@ public static class MprMachiningParameters
     {
         // Looks up the catalog macro by the kind's integer value; a kind without a macro throws.
         var macro = MprMacroCatalog.Find(new((int)kind)) ?? throw new ArgumentOutOfRangeException(nameof(kind));
-        var p = new List<Definition>();
+        var definitions = new List<Definition>();
         bool drill = kind is MprMachiningKind.VerticalDrilling or MprMachiningKind.HorizontalDrilling or MprMachiningKind.AngledDrilling;
         // Contour milling has no XA/YA start point; its path is given by the start and end
         // references added further down.
@@ -155,7 +155,7 @@ public static class MprMachiningParameters
         // step and a Z feed, both appended last.
         if (!drill) { Add(MprMachiningParameter.Feed, "F_", "process", true); if (kind != MprMachiningKind.ContourMilling) { Add(MprMachiningParameter.LateralStep, "XY", "process", false); Add(MprMachiningParameter.ZFeed, "ZU", "process", true); } }
         // The order of the calls above is the order in which the editor receives the parameters.
-        return p.ToArray();
+        return definitions.ToArray();
 
         // Throws if the macro lacks the key, so a missing core field stops the table from being
         // built. The stored key and label come from the macro field's RawKey and DisplayName, not
@@ -165,11 +165,11 @@ public static class MprMachiningParameters
             var field = macro.FindField(key) ?? throw new InvalidOperationException($"加工参数 {kind}.{key} 缺少核心字段定义。");
             // Any unit not listed here is shown as an empty string.
             string unit = field.Unit switch { MprUnit.Millimeter => "mm", MprUnit.Degree => "°", MprUnit.MeterPerMinute => "m/min", MprUnit.Percent => "%", _ => "" };
-            p.Add(new(name, field.RawKey, field.DisplayName, unit, group, removable, field.Choices));
+            definitions.Add(new(name, field.RawKey, field.DisplayName, unit, group, removable, field.Choices));
         }
         // Adds an entry that is not tied to a macro field, using the key, label, unit and choices
         // given by the caller.
-        void Choice(MprMachiningParameter name, string key, string label, string unit = "mm", string group = "geometry", bool removable = false, string[] choices = null!) => p.Add(new(name, key, label, unit, group, removable, MprSnapshotList.FromOwnedArray(choices)));
+        void Choice(MprMachiningParameter name, string key, string label, string unit = "mm", string group = "geometry", bool removable = false, string[] choices = null!) => definitions.Add(new(name, key, label, unit, group, removable, MprSnapshotList.FromOwnedArray(choices)));
     }
 
     /// <summary>

@@ -173,17 +173,17 @@ public sealed class MprMachiningSession
         {
             // Scratch session over the draft document: the new structure is inserted and accepted
             // here so Apply can address it as a parsed operation.
-            var inserted = MprEditSession.Start(draft.Document);
-            inserted.InsertStructure(source.ToString(), null, true);
-            inserted.AcceptOutput(inserted.PrepareOutput(cancellationToken));
+            var scratch = MprEditSession.Start(draft.Document);
+            scratch.InsertStructure(source.ToString(), null, true);
+            scratch.AcceptOutput(scratch.PrepareOutput(cancellationToken));
             // The inserted structure is expected to be last; a missing one or a kind mismatch
             // means the header text did not parse as the requested kind.
-            var operation = inserted.Document.Operations.LastOrDefault() ?? throw new InvalidOperationException("新增加工没有形成有效源结构。");
+            var operation = scratch.Document.Operations.LastOrDefault() ?? throw new InvalidOperationException("新增加工没有形成有效源结构。");
             if (MprMachiningParameters.Kind(operation) != kind) throw new InvalidOperationException("新增加工没有形成有效源结构。");
             // Changes go to the scratch operation, and the returned conversion is captured for the
             // new revision.
-            scoring = Apply(inserted, operation, changes);
-            var appliedOutput = inserted.PrepareOutput(cancellationToken);
+            scoring = Apply(scratch, operation, changes);
+            var appliedOutput = scratch.PrepareOutput(cancellationToken);
             if (!appliedOutput.CanWrite) throw new InvalidOperationException("新增加工文本无法按源编码表示。");
             var appliedDocument = appliedOutput.Parse(cancellationToken);
             var appliedSource = appliedDocument.Operations.Last().Source;
@@ -295,7 +295,7 @@ public sealed class MprMachiningSession
         // The revision list and operations must have the same count, and a requested target must
         // exist; otherwise no further validation runs.
         if (revisions.Count != document.Operations.Count || index is not null && target is null) issues.Add(Error("候选加工与预期的源宏顺序不符。"));
-        else if (target is not null && index is { } target_index) ValidateTarget(target, geometry, revisions[target_index], issues, token);
+        else if (target is not null && index is { } targetIndex) ValidateTarget(target, geometry, revisions[targetIndex], issues, token);
         else if (validateChanges) ValidateChanges(document, geometry, revisions, issues, token);
         // Duplicates are removed only when there are two or more issues.
         return new(output, document, geometry, target, issues.Count < 2 ? issues : [.. issues.Distinct()], _context, revisions);
@@ -369,10 +369,10 @@ public sealed class MprMachiningSession
         // a failed evaluation or one flagged IsStandard also counts as a mismatch.
         if (revision.Scoring is { } scoring && target is MprVerticalSawingOperation saw)
         {
-            var z = MprMachiningParameters.Field(saw, saw.AlternativeZ.IsPresent ? "VZ" : "TV")!;
+            var scoringField = MprMachiningParameters.Field(saw, saw.AlternativeZ.IsPresent ? "VZ" : "TV")!;
             var value = target.Document.EvaluateExpression(scoring.DisabledWhen, token);
-            if (!value.Succeeded || value.IsStandard || (value.Value != 0) != IsScoringDisabled(saw, z))
-                issues.Add(Error("自动转换无法保持预划线的启用状态，请明确指定目标预划线值。", z));
+            if (!value.Succeeded || value.IsStandard || (value.Value != 0) != IsScoringDisabled(saw, scoringField))
+                issues.Add(Error("自动转换无法保持预划线的启用状态，请明确指定目标预划线值。", scoringField));
         }
     }
 
@@ -437,7 +437,7 @@ public sealed class MprMachiningSession
             patches["WI"] = patches["CA"] = null;
         }
         // Free needs both angles, each either patched now or already holding a value.
-        if (toolAxis == "free" && ((!patches.ContainsKey("WI") && !((MprField)angled.AAngle).HasValue) || (!patches.ContainsKey("CA") && !((MprField)angled.CAngle).HasValue)))
+        if (toolAxis == "free" && ((!patches.ContainsKey("WI") && !angled.AAngle.HasValue) || (!patches.ContainsKey("CA") && !angled.CAngle.HasValue)))
             throw new ArgumentException("切换自由刀轴需要明确提供 A 和 C。");
         // Without a mode the current form is kept (centered when either center field is present);
         // mode "1" selects the center slots, any other mode the plain X/Y slots.
@@ -623,16 +623,16 @@ public sealed class MprMachiningSession
             var targetField = byZ ? saw.AlternativeZ : saw.Depth;
             // Z style needs an end Z below the start; depth style needs a positive depth.
             if (!(targetField.TryGetValue(out var target) && (byZ ? target < reference : target > 0))) { issues.Add(Error(byZ ? "锯切终点 Z 必须低于起点。" : "锯切深度必须为有效正数。", targetField)); return; }
-            var tag = MprMachiningParameters.Field(saw, byZ ? "VZ" : "TV");
-            var active = MprMachiningParameters.Field(saw, byZ ? "TV" : "VZ");
+            var scoringField = MprMachiningParameters.Field(saw, byZ ? "VZ" : "TV");
+            var otherScoringField = MprMachiningParameters.Field(saw, byZ ? "TV" : "VZ");
             // Scoring written in the other style is allowed only as a disabled value.
-            if (active is { IsPresent: true } && !IsScoringDisabled(saw, active)) issues.Add(Error("预划线必须与主锯切采用相同的终点方式。", active));
-            if (tag is not { IsPresent: true } || IsScoringDisabled(saw, tag)) return;
+            if (otherScoringField is { IsPresent: true } && !IsScoringDisabled(saw, otherScoringField)) issues.Add(Error("预划线必须与主锯切采用相同的终点方式。", otherScoringField));
+            if (scoringField is not { IsPresent: true } || IsScoringDisabled(saw, scoringField)) return;
             // Enabled scoring must lie strictly between the surface and the main cut's end: with
             // start 18 and Z_=2, VZ must be above 2 and below 18; with TI=10, TV must be above 0
             // and below 10.
-            if (tag.EffectiveValue is not double scoring || (byZ ? !(scoring > target && scoring < reference) : !(scoring > 0 && scoring < target)))
-                issues.Add(Error("启用预划线时，预划线深度必须大于零并小于主切割深度。", tag));
+            if (scoringField.EffectiveValue is not double scoring || (byZ ? !(scoring > target && scoring < reference) : !(scoring > 0 && scoring < target)))
+                issues.Add(Error("启用预划线时，预划线深度必须大于零并小于主切割深度。", scoringField));
         }
     }
 
