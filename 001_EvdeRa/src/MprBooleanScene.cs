@@ -28,9 +28,9 @@ internal static class MprBoundaryGeometry
     {
         // Computed before any early return so that even Unavailable results still report through
         // mode.
-        var through = feature is MprDrillingFeature && ((MprDrillingFeature)feature).SidePath.LengthSource == MprDrillingPathLengthSource.ThroughWorkpiece;
+        var through = feature is MprDrillingFeature drilling && drilling.SidePath.LengthSource == MprDrillingPathLengthSource.ThroughWorkpiece;
         MprBoundaryFacts Unknown(string code) => new(MprBoundaryRelation.Unavailable, through, MprMaterialCoverage.Unavailable, code);
-        if (size is not MprSize3 plan)
+        if (size is not MprSize3 workpieceSize)
             return Unknown("MPR_BOUNDARY_SIZE_UNAVAILABLE");
         // Rejects any volume that is not verified, not complete, or not exactly one component.
         if (feature.ProgrammedVolume is not { State: MprMaterialVolumeState.Verified, Coverage: MprMaterialCoverage.Complete, Components.Count: 1 })
@@ -43,9 +43,9 @@ internal static class MprBoundaryGeometry
         // eps lets a face lying exactly on a boundary, such as Max.Z equal to Thickness, still
         // count as inside.
         if (aabb.Min.X >= -eps && aabb.Min.Y >= -eps && aabb.Min.Z >= -eps &&
-            aabb.Max.X <= plan.Length + eps && aabb.Max.Y <= plan.Width + eps && aabb.Max.Z <= plan.Thickness + eps)
+            aabb.Max.X <= workpieceSize.Length + eps && aabb.Max.Y <= workpieceSize.Width + eps && aabb.Max.Z <= workpieceSize.Thickness + eps)
             return new(MprBoundaryRelation.Inside, through, MprMaterialCoverage.Complete, null);
-        var workpiece = new RoundedRectanglePrism(new(plan.Length/2,plan.Width/2,0), new(1,0,0), new(0,1,0), new(0,0,1), plan.Length, plan.Width, plan.Thickness, 0);
+        var workpiece = new RoundedRectanglePrism(new(workpieceSize.Length/2,workpieceSize.Width/2,0), new(1,0,0), new(0,1,0), new(0,0,1), workpieceSize.Length, workpieceSize.Width, workpieceSize.Thickness, 0);
         // The box test has already failed here, so contact or overlap means part of the solid lies
         // outside and disjoint means all of it does.
         return CollisionDetector.Evaluate(solid, workpiece).Relation switch

@@ -960,7 +960,7 @@ internal sealed class MprContourGeometryBuilder
         var intersection = LineIntersection(previous.LocalStart, previous.LocalEnd, next.LocalStart, next.LocalEnd);
         // The corner is where the two infinite lines cross, which need not be where the first line
         // ends.
-        if (intersection is not { } corner2)
+        if (intersection is not { } cornerPoint)
         {
             failure = "KR 的相邻 KL 平行或无法相交。";
             return false;
@@ -968,8 +968,8 @@ internal sealed class MprContourGeometryBuilder
 
         // Directions run from the first line's start to the corner, and from the corner to the
         // second line's end, all in XY.
-        if (!TryNormalize2D(previous.LocalStart, corner2, out var previousDirection) ||
-            !TryNormalize2D(corner2, next.LocalEnd, out var nextDirection))
+        if (!TryNormalize2D(previous.LocalStart, cornerPoint, out var previousDirection) ||
+            !TryNormalize2D(cornerPoint, next.LocalEnd, out var nextDirection))
         {
             failure = "KR 的相邻 KL 长度为零。";
             return false;
@@ -991,8 +991,8 @@ internal sealed class MprContourGeometryBuilder
         // (20,5) around (15,5), counterclockwise.
         var halfTrim = radius * Math.Tan(angle / 2);
         // The available lengths run from each line's far endpoint to the corner, measured in XY.
-        var incoming = Distance2D(previous.LocalStart, corner2);
-        var outgoing = Distance2D(corner2, next.LocalEnd);
+        var incoming = Distance2D(previous.LocalStart, cornerPoint);
+        var outgoing = Distance2D(cornerPoint, next.LocalEnd);
         // The tolerance keeps exact tangent contact finite for materialization
         // while still rejecting an arc that intersects the opposite endpoint.
         if (halfTrim <= PointTolerance || halfTrim >= incoming - PointTolerance || halfTrim >= outgoing - PointTolerance)
@@ -1005,8 +1005,8 @@ internal sealed class MprContourGeometryBuilder
         var convexSideNormal = cross > 0
             ? new Vector3(-previousDirection.Y, previousDirection.X, 0)
             : new Vector3(previousDirection.Y, -previousDirection.X, 0);
-        var arcStart = OffsetAlong(corner2, previousDirection, -halfTrim);
-        var arcEnd = OffsetAlong(corner2, nextDirection, halfTrim);
+        var arcStart = OffsetAlong(cornerPoint, previousDirection, -halfTrim);
+        var arcEnd = OffsetAlong(cornerPoint, nextDirection, halfTrim);
         var arcCenter = OffsetAlong(arcStart, convexSideNormal, radius);
         if (!MprCurve3.IsValidPlanarArc(arcStart, arcEnd, arcCenter, radius, new Vector3(0, 0, 1)))
         {

@@ -12,11 +12,11 @@ namespace EvdeRa;
 internal static class MprEditingBridge
 {
     /// <summary>
-    /// Casting through object recovers the typed definition; a definition of another type throws
+    /// The cast recovers the typed definition; a definition of another type throws
     /// InvalidCastException.
     /// </summary>
     public static string Format<T>(MprField<T> field, T value) =>
-        ((MprFieldDefinition<T>)(object)field.Definition).Format(value);
+        ((MprFieldDefinition<T>)field.Definition!).Format(value);
 
     public static MprSourceText Edit(MprSourceText source,
         IEnumerable<(MprSourceSpan Span, string Bytes)> patches,

@@ -1565,18 +1565,18 @@ internal static class MprPocketPreview {
                 var loop = Loop(pocket, current, offset, direction == 0);
                 // A square pocket's first ring is empty, so its entry point falls back to the
                 // centre.
-                var scribe = loop.Count == 0 ? current : loop[0].Start;
+                var entry = loop.Count == 0 ? current : loop[0].Start;
                 // The first ring of each pass links to a point 3 above the pass depth, then
                 // plunges to the loop start. The second Add sees the cursor already moved to that
                 // point.
                 if (ring == 0) {
-                    var rapid = scribe + axis * (Math.Min(depth, pass * step) + 3);
+                    var rapid = entry + axis * (Math.Min(depth, pass * step) + 3);
                     cursor ??= rapid;
-                    if (!Add(Line(cursor.Value, rapid), MprToolMotionKind.Link) || !Add(Line(cursor.Value, scribe))) return Too(radius);
+                    if (!Add(Line(cursor.Value, rapid), MprToolMotionKind.Link) || !Add(Line(cursor.Value, entry))) return Too(radius);
                 } else {
                     // Later rings connect straight from the previous loop's end to this loop's
                     // start.
-                    if (Clip(scribe, MprToolMotionKind.Cutting) < 0) return Too(radius);
+                    if (Clip(entry, MprToolMotionKind.Cutting) < 0) return Too(radius);
                 }
                 foreach (var curve in loop) if (!Add(curve)) return Too(radius);
             }

@@ -131,13 +131,12 @@ internal static class MprSourceReader
             // so it is skipped.
             if (first == last && IsStatefulCodePage(codePage))
                 continue;
-            var first0 = first;
-            var group = ranges.AsSpan(first0, last - first0 + 1);
-            var encoding = ranges[first0].Encoding;
+            var group = ranges.AsSpan(first, last - first + 1);
+            var encoding = ranges[first].Encoding;
             // This decode of the whole group sits outside the try below, so a failure here
             // propagates as DecoderFallbackException.
-            var whole = encoding.GetString(bytes.AsSpan(ranges[first0].ByteOffset,
-                ranges[last].End - ranges[first0].ByteOffset));
+            var whole = encoding.GetString(bytes.AsSpan(ranges[first].ByteOffset,
+                ranges[last].End - ranges[first].ByteOffset));
             var consumed = 0;
             foreach (var range in group)
             {
@@ -979,12 +978,12 @@ internal static class MprSourceReader
                         var available = buffer.Length - state.delayedReserve - 2;
                         var chunk = remaining[..Math.Min(remaining.Length, available - 4)];
                         state.decoder.Convert(chunk, buffer[..available], false, out var consumed, out var produced, out _);
-                        var decoded0 = buffer[..produced];
+                        var decoded = buffer[..produced];
                         // A CR or LF decoded in the middle of a line would mean the encoding hid
                         // or created a line break that the byte split did not see.
-                        if (decoded0.ContainsAny('\r', '\n'))
+                        if (decoded.ContainsAny('\r', '\n'))
                             throw new InvalidDataException("源编码改变了物理换行。");
-                        decoded0.CopyTo(target);
+                        decoded.CopyTo(target);
                         target = target[produced..];
                         remaining = remaining[consumed..];
                     }

@@ -525,7 +525,7 @@ public sealed class MprSourceText
     private ReadOnlySpan<byte> PositionContext(MprSourceLine line, int start)
     {
         if (start != line.ByteOffset) return default;
-        if (line.PositionContextOffset >= 0) return _bytes.AsSpan(line.PositionContextOffset, (int)line.PositionContextLength);
+        if (line.PositionContextOffset >= 0) return _bytes.AsSpan(line.PositionContextOffset, line.PositionContextLength);
         var rangeStart = _ranges[RangeIndex(_ranges, start)].ByteOffset;
         // With no recorded context, the whole range prefix before the line is used, e.g. range at
         // 1000 and line at 5000 give 4000 bytes.

@@ -276,7 +276,7 @@ public sealed class MprToolPath
             {
                 var frame = segment.TransformTrace.LocalToSide;
                 // The tool axis is the normalized Z axis of the segment's local-to-side frame.
-                var l = frame.ZAxis.Normalize();
+                var toolAxis = frame.ZAxis.Normalize();
                 var direction = processingSide switch
                 {
                     MprTrimmingProcessingSide.Left => 1,
@@ -286,8 +286,8 @@ public sealed class MprToolPath
                 // With Left in a right-handed frame the normal equals the axis, Right gives its
                 // negative, and a mirrored frame flips both; any other side leaves the normal
                 // null.
-                return new MprToolPathSegment(segment.Curve, l,
-                    direction == 0 ? null : l * (direction * Handedness(frame)));
+                return new MprToolPathSegment(segment.Curve, toolAxis,
+                    direction == 0 ? null : toolAxis * (direction * Handedness(frame)));
             }),
             toolCenter.Count > 0 ? MprToolPositionBasis.ToolCenterPath : MprToolPositionBasis.ProgramPath,
             unavailableReason);
