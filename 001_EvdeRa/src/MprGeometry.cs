@@ -1510,18 +1510,18 @@ internal static class MprPocketPreview {
         // default, so 4 with a corner of 2.5 becomes 2.5.
         if (tool is not null) radius = tool.Radius;
         else if (radius is not null && pocket.EffectiveCornerRadius is > 0 and var configuredRadius) radius = Math.Min(radius.Value, configuredRadius);
-        if (pocket.SpecialMotion is not null) return Special(pocket.SpecialMotion, radius);
+        if (pocket.SpecialMotion is not null) return NoPath(pocket.SpecialMotion, radius);
         // A tool, or a programmed nonzero corner radius, needs an effective corner radius to match
         // against.
         if (pocket.EffectiveCornerRadius is null
-            && (tool is not null || (pocket.Operation.CornerRadius.IsPresent && pocket.CornerRadius != 0))) return Special("圆角半径无法确定或与实际刀具不匹配。", radius);
-        if (pocket.SideStartCenter is not { } start || pocket.Length is not > 0 || pocket.Width is not > 0 || pocket.Depth is not > 0 || radius is not > Tolerance) return Special("袋铣示意需要已确定的起始高度、正长宽和正深度。", radius);
+            && (tool is not null || (pocket.Operation.CornerRadius.IsPresent && pocket.CornerRadius != 0))) return NoPath("圆角半径无法确定或与实际刀具不匹配。", radius);
+        if (pocket.SideStartCenter is not { } start || pocket.Length is not > 0 || pocket.Width is not > 0 || pocket.Depth is not > 0 || radius is not > Tolerance) return NoPath("袋铣示意需要已确定的起始高度、正长宽和正深度。", radius);
         if (pocket.Operation.Source.Get(MprPocketDefinitions.Direction).EffectiveValue is not int direction || direction is < 0 or > 1)
-            return Special("袋铣铣削方向 DS 无法确定或尚不支持。", radius);
+            return NoPath("袋铣铣削方向 DS 无法确定或尚不支持。", radius);
         if (pocket.Operation.Source.Get(MprPocketDefinitions.Lateral).EffectiveValue is not double overlap || overlap is < 0 or > 100)
-            return Special("袋铣横向进刀 XY 需要 0 至 100 的有效比例。", radius);
+            return NoPath("袋铣横向进刀 XY 需要 0 至 100 的有效比例。", radius);
         // An absent ZT falls back to 0, which means one pass at full depth.
-        if (!Number(pocket, "ZT", 0, out var depthStep) || depthStep < 0) return Special("袋铣分层深度 ZT 需要有效的非负数。", radius);
+        if (!Number(pocket, "ZT", 0, out var depthStep) || depthStep < 0) return NoPath("袋铣分层深度 ZT 需要有效的非负数。", radius);
 
         var segments = new List<MprToolPathSegment>();
         // Points out of the pocket; it is stored on every segment and drives the rapid and retract
@@ -1552,9 +1552,9 @@ internal static class MprPocketPreview {
         // 10, 6 and 4. A radius past the half span still gets the one ring that overlap 0 gets.
         var rings = overlap == 0 ? 1 : Math.Max(1, Math.Ceiling((halfSpan - radius.Value) / overlapStep) + 1);
         // Compares passes times rings, not the full segment count, so Add can still run out and
-        // return through Too.
+        // return through OverBudget.
         if (!double.IsFinite(passes * rings) || passes * rings > execution.RemainingPreviewSegments)
-            return Special("袋铣示意的层数或内缩圈数超过路径预算。", radius);
+            return NoPath("袋铣示意的层数或内缩圈数超过路径预算。", radius);
         for (var pass = 1; pass <= passes; pass++) {
             execution.CancellationToken.ThrowIfCancellationRequested();
             var current = start + pocket.DepthDirection * Math.Min(depth, pass * step);
@@ -1572,16 +1572,16 @@ internal static class MprPocketPreview {
                 if (ring == 0) {
                     var rapid = entry + axis * (Math.Min(depth, pass * step) + 3);
                     cursor ??= rapid;
-                    if (!Add(Line(cursor.Value, rapid), MprToolMotionKind.Link) || !Add(Line(cursor.Value, entry))) return Too(radius);
+                    if (!Add(Line(cursor.Value, rapid), MprToolMotionKind.Link) || !Add(Line(cursor.Value, entry))) return OverBudget(radius);
                 } else {
                     // Later rings connect straight from the previous loop's end to this loop's
                     // start.
-                    if (Clip(entry, MprToolMotionKind.Cutting) < 0) return Too(radius);
+                    if (Clip(entry, MprToolMotionKind.Cutting) < 0) return OverBudget(radius);
                 }
-                foreach (var curve in loop) if (!Add(curve)) return Too(radius);
+                foreach (var curve in loop) if (!Add(curve)) return OverBudget(radius);
             }
             // Retracts from wherever the pass ended; ring 0 guarantees the cursor is set.
-            if (!Add(Line(cursor!.Value, cursor.Value + axis * (Math.Min(depth, pass * step) + 3)), MprToolMotionKind.Link)) return Too(radius);
+            if (!Add(Line(cursor!.Value, cursor.Value + axis * (Math.Min(depth, pass * step) + 3)), MprToolMotionKind.Link)) return OverBudget(radius);
         }
         return new(segments, MprToolPositionBasis.PocketIllustration, null, radius);
     }
@@ -1611,8 +1611,8 @@ internal static class MprPocketPreview {
         value = field.EffectiveValue switch { double d => d, int i => i, _ => double.NaN };
         return double.IsFinite(value);
     }
-    private static MprToolPath Special(string reason, double? radius) => new([], MprToolPositionBasis.PocketIllustration, reason, radius);
-    private static MprToolPath Too(double? radius) => Special("袋铣示意超过本次几何投影的路径段预算。", radius);
+    private static MprToolPath NoPath(string reason, double? radius) => new([], MprToolPositionBasis.PocketIllustration, reason, radius);
+    private static MprToolPath OverBudget(double? radius) => NoPath("袋铣示意超过本次几何投影的路径段预算。", radius);
 
     /// <summary>
     /// Shrinks the half-extents by the offset and clamps them at zero. The corner radius loses the
