@@ -158,8 +158,8 @@ public abstract class MprField
     private object? FormatDefault => State != MprFieldState.Missing ? null
         : Definition?.Category == MprFieldCategory.Condition ? true
         : Definition?.Id == MprContourMillingDefinitions.MotionMode.Id ? MprTrimmingMotionMode.Manual
-        : Definition?.Id == MprPocketDefinitions.Direction.Id ? 1
-        : Definition?.Id == MprPocketDefinitions.Lateral.Id ? 80d
+        : Definition?.Id == MprPocketDefinitions.Direction.Id ? MprPocketDefinitions.DefaultDirection
+        : Definition?.Id == MprPocketDefinitions.Lateral.Id ? MprPocketDefinitions.DefaultLateral
         : Definition?.Id == MprContourMillingDefinitions.ToolAlignment.Id ? 1 : null;
 }
 
